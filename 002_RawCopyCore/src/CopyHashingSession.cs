@@ -43,7 +43,7 @@ public sealed class CopyHashingSession : IDisposable
         {
             // Order matters: bytes must be appended in the order they sit on the target, or the
             // digests will not match a hash of the finished image.
-            worker.Hasher.AppendData(data);
+            worker.Hasher.AppendData(data.ToArray());
         }
 
         BytesHashed += data.Length;
@@ -174,7 +174,7 @@ public sealed class CopyHashingSession : IDisposable
         }
 
         CopyHashAlgorithm result = CopyHashAlgorithm.None;
-        foreach (string token in text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string token in text.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0))
         {
             result |= token.ToUpperInvariant() switch
             {

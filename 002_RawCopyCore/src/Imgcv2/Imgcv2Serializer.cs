@@ -31,7 +31,7 @@ public static class Imgcv2Serializer
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(52, 8), header.SessionStartUnixMilliseconds);
         // TryWriteBytes writes the session identifier's 16 bytes in the runtime's Guid byte order,
         // and the reader rebuilds it with the matching Guid constructor.
-        header.SessionId.TryWriteBytes(buffer.AsSpan(60, 16));
+        header.SessionId.ToByteArray().CopyTo(buffer, 60);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(76, 8), header.HeaderMetadataOffset);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(84, 8), header.HeaderMetadataLength);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(92, 8), header.FirstBlockRecordOffset);
@@ -74,7 +74,7 @@ public static class Imgcv2Serializer
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(36, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(44, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(52, 8)),
-            new Guid(buffer.AsSpan(60, 16)),
+            new Guid(buffer.AsSpan(60, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(76, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(84, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(92, 8)),
@@ -96,11 +96,11 @@ public static class Imgcv2Serializer
 
         // The size is computed in long arithmetic and checked, so a very large section count
         // throws instead of wrapping.
-        var directorySize = checked(Imgcv2Constants.MetadataDirectoryHeaderSize + sectionList.Count * (long)Imgcv2Constants.MetadataDirectoryEntrySize);
+        var directorySize = checked(Imgcv2Constants.MetadataContainerHeaderSize + sectionList.Count * (long)Imgcv2Constants.MetadataDirectoryEntrySize);
         var payloadSize = sectionList.Sum(section => (long)section.Payload.Length);
         var containerSize = checked(directorySize + payloadSize);
 
-        var headerBuffer = new byte[Imgcv2Constants.MetadataDirectoryHeaderSize];
+        var headerBuffer = new byte[Imgcv2Constants.MetadataContainerHeaderSize];
         BinaryPrimitives.WriteUInt32LittleEndian(headerBuffer.AsSpan(0, 4), checked((uint)sectionList.Count));
         BinaryPrimitives.WriteUInt32LittleEndian(headerBuffer.AsSpan(4, 4), Imgcv2Constants.MetadataDirectoryEntrySize);
         // The stored container size covers the directory and all payloads, and it matches the
@@ -111,7 +111,7 @@ public static class Imgcv2Serializer
         // Payload offsets begin right after the directory header and all entries, so the first
         // payload sits at header size plus count times entry size. For example, with three
         // sections the first payload starts at header size plus three entry sizes.
-        var payloadOffset = Imgcv2Constants.MetadataDirectoryHeaderSize + sectionList.Count * Imgcv2Constants.MetadataDirectoryEntrySize;
+        var payloadOffset = Imgcv2Constants.MetadataContainerHeaderSize + sectionList.Count * Imgcv2Constants.MetadataDirectoryEntrySize;
         foreach (var section in sectionList)
         {
             var entryBuffer = new byte[Imgcv2Constants.MetadataDirectoryEntrySize];
@@ -147,7 +147,7 @@ public static class Imgcv2Serializer
 
         stream.Seek(offset, SeekOrigin.Begin);
 
-        var headerBuffer = new byte[Imgcv2Constants.MetadataDirectoryHeaderSize];
+        var headerBuffer = new byte[Imgcv2Constants.MetadataContainerHeaderSize];
         await FillBufferAsync(stream, headerBuffer, cancellationToken).ConfigureAwait(false);
 
         // A count above int range throws here before any entry is read.
@@ -332,7 +332,7 @@ public static class Imgcv2Serializer
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(40, 8), header.LogicalImageSizeBytes);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(48, 8), header.LogicalBlockCount);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(56, 8), header.SessionStartUnixMilliseconds);
-        header.SessionId.TryWriteBytes(buffer.AsSpan(64, 16));
+        header.SessionId.ToByteArray().CopyTo(buffer, 64);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(80, 8), header.HeaderMetadataOffset);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(88, 8), header.HeaderMetadataLength);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(96, 8), header.FirstAppendRecordOffset);
@@ -346,7 +346,7 @@ public static class Imgcv2Serializer
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(156, 4), header.TargetLogicalSectorSize);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(160, 8), header.SourceStartOffsetBytes);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(168, 8), header.TargetStartOffsetBytes);
-        header.AcquisitionId.TryWriteBytes(buffer.AsSpan(176, 16));
+        header.AcquisitionId.ToByteArray().CopyTo(buffer, 176);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(192, 8), header.LatestJobContextRecordOffset);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(200, 8), header.LatestJobContextRevision);
 
@@ -386,7 +386,7 @@ public static class Imgcv2Serializer
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(40, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(48, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(56, 8)),
-            new Guid(buffer.AsSpan(64, 16)),
+            new Guid(buffer.AsSpan(64, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(80, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(88, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(96, 8)),
@@ -400,7 +400,7 @@ public static class Imgcv2Serializer
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(156, 4)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(160, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(168, 8)),
-            new Guid(buffer.AsSpan(176, 16)),
+            new Guid(buffer.AsSpan(176, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(192, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(200, 8)))
         {
@@ -484,7 +484,7 @@ public static class Imgcv2Serializer
         // Bytes 28 to 31 are never written and stay zero, so the 64-bit fields that follow begin
         // at offset 32.
         var buffer = new byte[Imgcv2Constants.CheckpointRecordPayloadSize];
-        record.SessionId.TryWriteBytes(buffer.AsSpan(0, 16));
+        record.SessionId.ToByteArray().CopyTo(buffer, 0);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(16, 8), record.TimestampUnixMilliseconds);
         // The container state is stored as 4 bytes, and the gap after it keeps later fields
         // aligned.
@@ -508,7 +508,7 @@ public static class Imgcv2Serializer
         var buffer = new byte[Imgcv2Constants.CheckpointRecordPayloadSize];
         await FillBufferAsync(stream, buffer, cancellationToken).ConfigureAwait(false);
         return new Imgcv2CheckpointRecord(
-            new Guid(buffer.AsSpan(0, 16)),
+            new Guid(buffer.AsSpan(0, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(16, 8)),
             (Imgcv2ContainerState)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(24, 4)),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(32, 8)),
@@ -522,8 +522,8 @@ public static class Imgcv2Serializer
 
     public static async Task WriteSessionEventRecordAsync(Stream stream, Imgcv2SessionEventRecord record, CancellationToken cancellationToken = default)
     {
-        var buffer = new byte[Imgcv2Constants.SessionEventPayloadSize];
-        record.SessionId.TryWriteBytes(buffer.AsSpan(0, 16));
+        var buffer = new byte[Imgcv2Constants.SessionEventRecordPayloadSize];
+        record.SessionId.ToByteArray().CopyTo(buffer, 0);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(16, 8), record.TimestampUnixMilliseconds);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(24, 4), (uint)record.EventType);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(28, 4), (uint)record.StateAfterEvent);
@@ -536,10 +536,10 @@ public static class Imgcv2Serializer
 
     public static async Task<Imgcv2SessionEventRecord> ReadSessionEventRecordAsync(Stream stream, CancellationToken cancellationToken = default)
     {
-        var buffer = new byte[Imgcv2Constants.SessionEventPayloadSize];
+        var buffer = new byte[Imgcv2Constants.SessionEventRecordPayloadSize];
         await FillBufferAsync(stream, buffer, cancellationToken).ConfigureAwait(false);
         return new Imgcv2SessionEventRecord(
-            new Guid(buffer.AsSpan(0, 16)),
+            new Guid(buffer.AsSpan(0, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(16, 8)),
             (Imgcv2SessionEventType)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(24, 4)),
             (Imgcv2ContainerState)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(28, 4)),
@@ -573,8 +573,8 @@ public static class Imgcv2Serializer
         var currentTagBytes = Imgcv2Constants.TextEncoding.GetBytes(record.CurrentTag ?? string.Empty);
         var previousTagBytes = Imgcv2Constants.TextEncoding.GetBytes(record.PreviousTag ?? string.Empty);
         var currentNotesBytes = Imgcv2Constants.TextEncoding.GetBytes(record.CurrentNotes ?? string.Empty);
-        var headerBuffer = new byte[Imgcv2Constants.JobContextRecordPayloadPrefixSize];
-        record.SessionId.TryWriteBytes(headerBuffer.AsSpan(0, 16));
+        var headerBuffer = new byte[Imgcv2Constants.JobContextRecordPrefixSize];
+        record.SessionId.ToByteArray().CopyTo(headerBuffer, 0);
         BinaryPrimitives.WriteInt64LittleEndian(headerBuffer.AsSpan(16, 8), record.TimestampUnixMilliseconds);
         BinaryPrimitives.WriteInt64LittleEndian(headerBuffer.AsSpan(24, 8), record.PreviousJobContextRecordOffset);
         BinaryPrimitives.WriteInt64LittleEndian(headerBuffer.AsSpan(32, 8), record.RevisionNumber);
@@ -607,12 +607,12 @@ public static class Imgcv2Serializer
     {
         // This check runs before the prefix is read, so a payload too short to hold the prefix
         // never consumes stream bytes.
-        if (payloadLength < Imgcv2Constants.JobContextRecordPayloadPrefixSize)
+        if (payloadLength < Imgcv2Constants.JobContextRecordPrefixSize)
         {
             throw new InvalidDataException("imgcv2 job-context payload is too small.");
         }
 
-        var prefix = new byte[Imgcv2Constants.JobContextRecordPayloadPrefixSize];
+        var prefix = new byte[Imgcv2Constants.JobContextRecordPrefixSize];
         await FillBufferAsync(stream, prefix, cancellationToken).ConfigureAwait(false);
 
         var currentTagLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(prefix.AsSpan(64, 4)));
@@ -620,7 +620,7 @@ public static class Imgcv2Serializer
         var currentNotesLength = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(prefix.AsSpan(72, 4)));
         // For example, tags of 3 and 5 bytes with 0 bytes of notes give a payload of the prefix
         // size plus 8.
-        var expectedPayloadLength = Imgcv2Constants.JobContextRecordPayloadPrefixSize + currentTagLength + previousTagLength + currentNotesLength;
+        var expectedPayloadLength = Imgcv2Constants.JobContextRecordPrefixSize + currentTagLength + previousTagLength + currentNotesLength;
         // The declared payload length must equal the prefix plus the three string lengths, so a
         // truncated or padded record throws before any string is read.
         if (payloadLength != expectedPayloadLength)
@@ -635,7 +635,7 @@ public static class Imgcv2Serializer
         var currentNotes = await ReadUtf8Async(stream, currentNotesLength, cancellationToken).ConfigureAwait(false);
 
         return new Imgcv2JobContextRecord(
-            new Guid(prefix.AsSpan(0, 16)),
+            new Guid(prefix.AsSpan(0, 16).ToArray()),
             BinaryPrimitives.ReadInt64LittleEndian(prefix.AsSpan(16, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(prefix.AsSpan(24, 8)),
             BinaryPrimitives.ReadInt64LittleEndian(prefix.AsSpan(32, 8)),

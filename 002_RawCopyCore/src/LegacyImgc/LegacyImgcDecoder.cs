@@ -18,7 +18,7 @@ public static class LegacyImgcDecoder
 
         // The container is inspected before the output is opened, so an unreadable container never
         // creates or truncates the output file.
-        await using FileStream input = new(
+        using FileStream input = new(
             fullImgcPath,
             FileMode.Open,
             FileAccess.Read,
@@ -26,7 +26,7 @@ public static class LegacyImgcDecoder
             bufferSize: 1024 * 1024,
             FileOptions.SequentialScan);
         LegacyImgcInspectionResult inspection = await LegacyImgcContainerReader.InspectAsync(input, fullImgcPath, cancellationToken).ConfigureAwait(false);
-        await using FileStream output = new(
+        using FileStream output = new(
             fullOutputPath,
             FileMode.Create,
             FileAccess.Write,
