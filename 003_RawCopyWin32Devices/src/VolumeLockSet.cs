@@ -50,10 +50,10 @@ public sealed class VolumeLockSet : IAsyncDisposable, IDisposable
             volumePath,
             Kernel32.GenericRead,
             Kernel32.FileShareRead | Kernel32.FileShareWrite,
-            nint.Zero,
+            IntPtr.Zero,
             Kernel32.OpenExisting,
             0,
-            nint.Zero);
+            IntPtr.Zero);
 
         if (handle.IsInvalid)
         {
@@ -89,10 +89,10 @@ public sealed class VolumeLockSet : IAsyncDisposable, IDisposable
             volumePath,
             Kernel32.GenericRead | Kernel32.GenericWrite,
             Kernel32.FileShareRead | Kernel32.FileShareWrite,
-            nint.Zero,
+            IntPtr.Zero,
             Kernel32.OpenExisting,
             0,
-            nint.Zero);
+            IntPtr.Zero);
 
         if (handle.IsInvalid)
         {
@@ -121,7 +121,7 @@ public sealed class VolumeLockSet : IAsyncDisposable, IDisposable
 
     private static bool IssueControl(Microsoft.Win32.SafeHandles.SafeFileHandle handle, uint controlCode)
     {
-        return Kernel32.DeviceIoControl(handle, controlCode, nint.Zero, 0, nint.Zero, 0, out _, nint.Zero);
+        return Kernel32.DeviceIoControl(handle, controlCode, IntPtr.Zero, 0, IntPtr.Zero, 0, out _, IntPtr.Zero);
     }
 
     private static string NormalizeVolumePath(string volumePath)
