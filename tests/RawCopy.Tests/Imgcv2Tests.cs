@@ -1,0 +1,128 @@
+using System.Reflection;
+using RawCopy.Core;
+using RawCopy.Core.Imgcv2;
+
+namespace RawCopy.Tests;
+
+public sealed class Imgcv2Tests : IDisposable
+{
+    private const int BlockSize = 64 * 1024;
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "rawcopy-imgcv2-" + Guid.NewGuid().ToString("N"));
+
+    public Imgcv2Tests() => Directory.CreateDirectory(directory);
+
+    public void Dispose() => Directory.Delete(directory, recursive: true);
+
+    /// <summary>
+    /// Blocks cycle through zeros, 0xFF, repeated text and random bytes, and a short random block
+    /// ends the image, so every encoding and the short last block occur.
+    /// </summary>
+    private static byte[] SourceBytes(int fullBlocks = 20)
+    {
+        byte[] data = new byte[fullBlocks * BlockSize + BlockSize / 3];
+        Random random = new(7);
+        byte[] text = System.Text.Encoding.ASCII.GetBytes("sector text 0123456789 ");
+        for (int block = 0; block * BlockSize < data.Length; block++)
+        {
+            Span<byte> span = data.AsSpan(block * BlockSize, Math.Min(BlockSize, data.Length - block * BlockSize));
+            switch (block == fullBlocks ? 3 : block % 4)
+            {
+                case 1:
+                    span.Fill(0xFF);
+                    break;
+                case 2:
+                    for (int i = 0; i < span.Length; i++)
+                        span[i] = text[i % text.Length];
+                    break;
+                case 3:
+                    byte[] noise = new byte[span.Length];
+                    random.NextBytes(noise);
+                    noise.CopyTo(span);
+                    break;
+            }
+        }
+
+        return data;
+    }
+
+    private CopyPlan Plan(long size, string serial = "SN-1", IReadOnlyList<JobContextChangeRequest>? staged = null)
+    {
+        DeviceIdentity identity = new("Test Disk", "FW1", serial, size, 512, "SATA", 1 << 20, false);
+        CopyEndpoint source = new(EndpointKind.PhysicalDrive, @"\\.\PhysicalDrive1", identity, false);
+        CopyEndpoint target = new(EndpointKind.ImageFile, Path.Combine(directory, "image.imgcv2"), identity with { Model = "image.imgcv2" }, true);
+        return CopyPlanFactory.Create(source, target, stagedJobContextChanges: staged, hashAlgorithms: CopyHashAlgorithm.Sha256);
+    }
+
+    /// <summary>
+    /// The public CreateAsync always uses 16 MiB blocks; its internal overload takes the block size,
+    /// so these images stay small.
+    /// </summary>
+    private static Task<Imgcv2WriteStream> CreateSmallBlockWriterAsync(Stream file, CopyPlan plan, long size) =>
+        (Task<Imgcv2WriteStream>)typeof(Imgcv2WriteStream)
+            .GetMethod(nameof(Imgcv2WriteStream.CreateAsync), BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { file, plan, size, BlockSize, CancellationToken.None })!;
+
+    private static CopyCompletionInfo Completion(CopyCompletionStatus status, long bytes) =>
+        new(status, DateTimeOffset.UtcNow.AddSeconds(-2), DateTimeOffset.UtcNow, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2), TimeSpan.Zero, bytes, bytes, bytes / 2.0, bytes / 2.0);
+
+    private static async Task WriteInPiecesAsync(Imgcv2WriteStream writer, byte[] data, int start, int end)
+    {
+        for (int offset = start; offset < end; offset += 10_000)
+            await writer.WriteAsync(data.AsMemory(offset, Math.Min(10_000, end - offset)));
+    }
+
+    private async Task<string> WriteImageAsync(byte[] data, CopyPlan plan, CopyCompletionStatus status, int? stopAt = null)
+    {
+        string path = plan.Target.Path;
+        using FileStream file = new(path, FileMode.Create, FileAccess.ReadWrite);
+        await using Imgcv2WriteStream writer = await CreateSmallBlockWriterAsync(file, plan, data.Length);
+        writer.AddLogEntry(new CopyLogEntry(DateTimeOffset.UtcNow, "Copy session started."));
+        await WriteInPiecesAsync(writer, data, 0, stopAt ?? data.Length);
+        await writer.FinalizeAsync(Completion(status, stopAt ?? data.Length), CancellationToken.None);
+        return path;
+    }
+
+    private static async Task<byte[]> ReadLogicalAsync(string path, bool allowDamaged = false)
+    {
+        using Imgcv2ReadStream stream = await Imgcv2ReadStream.OpenAsync(path, allowDamaged);
+        MemoryStream copy = new();
+        await stream.CopyToAsync(copy, 50_000);
+        Assert.Equal(stream.Length, copy.Length);
+        return copy.ToArray();
+    }
+
+    [Fact]
+    public async Task WrittenImageReadsBackWithEveryBlockEncoding()
+    {
+        byte[] data = SourceBytes();
+        string path = await WriteImageAsync(data, Plan(data.Length), CopyCompletionStatus.Completed);
+
+        await Imgcv2MetadataReader.ValidateStructureAsync(path);
+        Imgcv2InspectionResult inspection = await Imgcv2MetadataReader.ReadAsync(path);
+        Assert.Equal(Imgcv2ContainerState.Completed, inspection.Header.CurrentState);
+        Assert.Equal(new long[] { 5, 5, 5, 6 }, new[] { inspection.Footer.ZeroBlockCount, inspection.Footer.FillFFBlockCount, inspection.Footer.Lz4BlockCount, inspection.Footer.RawBlockCount });
+        Assert.True(new FileInfo(path).Length < data.Length * 0.45);
+        Assert.Equal(data, await ReadLogicalAsync(path));
+    }
+
+    [Fact]
+    public async Task StoppedImageResumesToTheSameLogicalBytes()
+    {
+        byte[] data = SourceBytes();
+        CopyPlan plan = Plan(data.Length);
+        string path = await WriteImageAsync(data, plan, CopyCompletionStatus.Stopped, stopAt: 9 * BlockSize + 5_000);
+        // Bytes past the last checkpoint, as a crash would leave them, are cut off on resume.
+        File.AppendAllText(path, "torn record");
+
+        using (FileStream file = new(path, FileMode.Open, FileAccess.ReadWrite))
+        await using (Imgcv2WriteStream writer = await Imgcv2WriteStream.ResumeAsync(file, plan with { ExistingTargetMode = ExistingTargetMode.Resume }))
+        {
+            Assert.Equal(9 * BlockSize, writer.CommittedLogicalBytes);
+            await WriteInPiecesAsync(writer, data, 9 * BlockSize, data.Length);
+            await writer.FinalizeAsync(Completion(CopyCompletionStatus.Completed, data.Length), CancellationToken.None);
+        }
+
+        await Imgcv2MetadataReader.ValidateStructureAsync(path);
+        Assert.Equal(data, await ReadLogicalAsync(path));
+    }
+}
