@@ -30,13 +30,11 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             case EndpointKind.ImageFile:
                 CheckImageTarget(plan, totalBytes);
                 break;
-            default:
-                // Drive targets come with the issue "Physical drives".
-                throw new NotSupportedException($"Writing to physical drive '{plan.Target.Path}' is not supported yet.");
         }
 
-        // A drive source has its volumes locked here by the issue "Physical drives".
-        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan));
+        // The drives' volumes are locked before any byte moves; a volume that refuses its lock
+        // throws VolumeLockException here.
+        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan, DriveVolumeLocks.Acquire(plan, logProgress)));
     }
 
     public virtual async Task<Stream> OpenSourceReadAsync(CopyEndpoint endpoint, CancellationToken cancellationToken)
@@ -44,8 +42,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         ArgumentNullException.ThrowIfNull(endpoint);
         if (endpoint.Kind == EndpointKind.PhysicalDrive)
         {
-            // Drive sources come with the issue "Physical drives".
-            throw new NotSupportedException($"Reading physical drive '{endpoint.Path}' is not supported yet.");
+            return PhysicalDriveStream.Open(endpoint.Path, writable: false);
         }
 
         if (HasExtension(endpoint.Path, ".imgc"))
@@ -124,12 +121,14 @@ public class EndpointStreamFactory : IEndpointStreamFactory
     {
         private readonly EndpointStreamFactory factory;
         private readonly CopyPlan plan;
+        private readonly DriveVolumeLocks driveLocks;
         private Stream? file;
 
-        public CopySession(EndpointStreamFactory factory, CopyPlan plan)
+        public CopySession(EndpointStreamFactory factory, CopyPlan plan, DriveVolumeLocks driveLocks)
         {
             this.factory = factory;
             this.plan = plan;
+            this.driveLocks = driveLocks;
         }
 
         public Task<Stream> OpenTargetWriteAsync(CancellationToken cancellationToken)
@@ -137,6 +136,13 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             if (plan.Target.Kind == EndpointKind.ReadOnlyTarget)
             {
                 return Task.FromResult(Stream.Null);
+            }
+
+            if (plan.Target.Kind == EndpointKind.PhysicalDrive)
+            {
+                file = PhysicalDriveStream.Open(plan.Target.Path, writable: true);
+                file.Seek(plan.TargetOffsetBytes, SeekOrigin.Begin);
+                return Task.FromResult(file);
             }
 
             FileMode mode = plan.ExistingTargetMode switch
@@ -174,6 +180,8 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         {
             file?.Dispose();
             file = null;
+            // The volume locks last until the target is closed.
+            driveLocks.Dispose();
             return default;
         }
     }
