@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.Text;
 using RawCopy.Core;
 using RawCopy.Win32.Interop;
@@ -69,17 +67,18 @@ public sealed class PhysicalDriveCatalog : IDeviceCatalog
         }, cancellationToken);
     }
 
-    /// <summary>The volumes on the drive at a \\.\PhysicalDriveN path.</summary>
+    /// <summary>
+    /// The volumes on the drive at a \\.\PhysicalDriveN path. A drive that does not open has none
+    /// to reach; opening it for the copy then reports why.
+    /// </summary>
     internal static IReadOnlyList<DriveVolume> QueryVolumes(string devicePath)
     {
         using var handle = OpenDevice(devicePath, 0);
-        if (handle.IsInvalid)
+        if (handle.IsInvalid || QueryDeviceNumber(handle) is not { } diskNumber)
         {
-            throw CreateWin32Exception($"Unable to open {devicePath}");
+            return Array.Empty<DriveVolume>();
         }
 
-        var diskNumber = QueryDeviceNumber(handle)
-            ?? throw CreateWin32Exception($"Unable to query the device number of {devicePath}");
         return QueryVolumes().Where(volume => volume.DiskNumber == diskNumber).ToList();
     }
 
@@ -105,12 +104,6 @@ public sealed class PhysicalDriveCatalog : IDeviceCatalog
             Kernel32.OpenExisting,
             0,
             IntPtr.Zero);
-    }
-
-    internal static Win32Exception CreateWin32Exception(string message)
-    {
-        var error = Marshal.GetLastWin32Error();
-        return new Win32Exception(error, $"{message}. Win32 {error}: {new Win32Exception(error).Message}");
     }
 
     /// <summary>Every volume of the machine with the disk extents it occupies (one entry per disk).</summary>
