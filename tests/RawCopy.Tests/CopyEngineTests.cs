@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using RawCopy.Core;
+using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Imaging;
 
 namespace RawCopy.Tests;
@@ -100,17 +101,20 @@ public sealed class CopyEngineTests : IDisposable
         Assert.Equal(new[] { "source.img" }, Directory.GetFiles(directory).Select(Path.GetFileName));
     }
 
-    [Fact]
-    public async Task RawTargetPausedStoppedAndResumedEndsIdenticalWithWholeImageDigest()
+    [Theory]
+    [InlineData("out.img", 3 * Chunk)]
+    [InlineData("out.imgcv2", 0)]
+    public async Task TargetPausedStoppedAndResumedEndsIdenticalWithWholeImageDigest(string name, long expectedCommitted)
     {
         byte[] data = Bytes(8 * Chunk);
+        bool compressed = name.EndsWith(".imgcv2");
         CopyEndpoint source = Image(Write("source.img", data), data.Length);
-        string target = Path.Combine(directory, "out.img");
+        string target = Path.Combine(directory, name);
         var controller = new CopyExecutionController();
         Task? resumer = null;
 
         CopyCompletionInfo first = await RunAsync(
-            CopyPlanFactory.Create(source, Image(target, 0), hashAlgorithms: CopyHashAlgorithm.Sha256),
+            CopyPlanFactory.Create(source, Image(target, 0, compressed), hashAlgorithms: CopyHashAlgorithm.Sha256),
             controller: controller,
             onProgress: p =>
             {
@@ -127,15 +131,27 @@ public sealed class CopyEngineTests : IDisposable
 
         Assert.Equal(CopyCompletionStatus.Stopped, first.Status);
         Assert.True(first.PausedElapsed >= TimeSpan.FromMilliseconds(100));
-        Assert.Equal(3 * Chunk, new FileInfo(target).Length);
         Assert.Contains(log, line => line.Contains("paused"));
+        // A stopped .imgcv2 keeps only whole 16 MiB blocks, so this one goes on from its first
+        // checkpoint.
+        long committed = compressed
+            ? (await Imgcv2MetadataReader.ReadAsync(target)).LatestCheckpoint!.CommittedSourceOffsetBytes
+            : new FileInfo(target).Length;
+        Assert.Equal(expectedCommitted, committed);
 
-        CopyCompletionInfo second = await RunAsync(CopyPlanFactory.Create(source, Image(target, 3 * Chunk), 3 * Chunk, 3 * Chunk, ExistingTargetMode.Resume, hashAlgorithms: CopyHashAlgorithm.Sha256));
+        CopyCompletionInfo second = await RunAsync(CopyPlanFactory.Create(source, Image(target, committed, compressed), committed, committed, ExistingTargetMode.Resume, hashAlgorithms: CopyHashAlgorithm.Sha256));
 
         Assert.Equal(CopyCompletionStatus.Completed, second.Status);
-        Assert.Equal(data, File.ReadAllBytes(target));
-        Assert.Equal(3 * Chunk, second.HashSummary!.ReplayedBytes);
+        Assert.Equal(committed, second.HashSummary!.ReplayedBytes);
         Assert.Equal(Hex(SHA256.Create(), data), second.HashSummary.Results.Single().HexDigest);
+        if (compressed)
+        {
+            string back = Path.Combine(directory, "back.img");
+            await RunAsync(CopyPlanFactory.Create(Image(target, data.Length, true), Image(back, 0)));
+            target = back;
+        }
+
+        Assert.Equal(data, File.ReadAllBytes(target));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using RawCopy.Core;
+using RawCopy.Core.Imgcv2;
 using RawCopy.Core.LegacyImgc;
 using RawCopy.Win32.Devices;
 
@@ -36,7 +37,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         }
 
         // A drive source has its volumes locked here by the issue "Physical drives".
-        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan));
+        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan, totalBytes));
     }
 
     public virtual async Task<Stream> OpenSourceReadAsync(CopyEndpoint endpoint, CancellationToken cancellationToken)
@@ -48,6 +49,11 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             throw new NotSupportedException($"Reading physical drive '{endpoint.Path}' is not supported yet.");
         }
 
+        if (HasExtension(endpoint.Path, ".imgcv2"))
+        {
+            return await Imgcv2ReadStream.OpenAsync(endpoint.Path, endpoint.AllowDamagedImageAsSource, cancellationToken).ConfigureAwait(false);
+        }
+
         if (HasExtension(endpoint.Path, ".imgc"))
         {
             return await DecodeLegacyImgcAsync(endpoint.Path, cancellationToken).ConfigureAwait(false);
@@ -56,7 +62,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         return new FileStream(endpoint.Path, FileMode.Open, FileAccess.Read, FileShare.Read, FileBufferBytes, FileOptions.SequentialScan);
     }
 
-    public Task<Stream> OpenHashReplayAsync(CopyPlan plan, CancellationToken cancellationToken)
+    public async Task<Stream> OpenHashReplayAsync(CopyPlan plan, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(plan);
         if (plan.Target.Kind != EndpointKind.ImageFile)
@@ -64,7 +70,12 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             throw new NotSupportedException("Only an image file target holds committed bytes to hash again.");
         }
 
-        return Task.FromResult<Stream>(new FileStream(plan.Target.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileBufferBytes, FileOptions.SequentialScan));
+        if (plan.Target.IsCompressedImage)
+        {
+            return await Imgcv2ReadStream.OpenAsync(plan.Target.Path, allowDamaged: false, cancellationToken).ConfigureAwait(false);
+        }
+
+        return new FileStream(plan.Target.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileBufferBytes, FileOptions.SequentialScan);
     }
 
     private static void CheckImageTarget(CopyPlan plan, long totalBytes)
@@ -124,19 +135,24 @@ public class EndpointStreamFactory : IEndpointStreamFactory
     {
         private readonly EndpointStreamFactory factory;
         private readonly CopyPlan plan;
+        private readonly long totalBytes;
+        private readonly List<CopyLogEntry> pendingLog = new();
+        private CopyExecutionController? controller;
         private Stream? file;
+        private Imgcv2WriteStream? writer;
 
-        public CopySession(EndpointStreamFactory factory, CopyPlan plan)
+        public CopySession(EndpointStreamFactory factory, CopyPlan plan, long totalBytes)
         {
             this.factory = factory;
             this.plan = plan;
+            this.totalBytes = totalBytes;
         }
 
-        public Task<Stream> OpenTargetWriteAsync(CancellationToken cancellationToken)
+        public async Task<Stream> OpenTargetWriteAsync(CancellationToken cancellationToken)
         {
             if (plan.Target.Kind == EndpointKind.ReadOnlyTarget)
             {
-                return Task.FromResult(Stream.Null);
+                return Stream.Null;
             }
 
             FileMode mode = plan.ExistingTargetMode switch
@@ -145,14 +161,46 @@ public class EndpointStreamFactory : IEndpointStreamFactory
                 ExistingTargetMode.Overwrite => FileMode.Create,
                 _ => FileMode.CreateNew
             };
-            file = new FileStream(plan.Target.Path, mode, FileAccess.Write, FileShare.Read, FileBufferBytes);
-            file.Seek(plan.TargetOffsetBytes, SeekOrigin.Begin);
-            return Task.FromResult(file);
+            if (!plan.Target.IsCompressedImage)
+            {
+                file = new FileStream(plan.Target.Path, mode, FileAccess.Write, FileShare.Read, FileBufferBytes);
+                file.Seek(plan.TargetOffsetBytes, SeekOrigin.Begin);
+                return file;
+            }
+
+            file = new FileStream(plan.Target.Path, mode, FileAccess.ReadWrite, FileShare.Read, FileBufferBytes);
+            writer = plan.ExistingTargetMode == ExistingTargetMode.Resume
+                ? await Imgcv2WriteStream.ResumeAsync(file, plan, cancellationToken).ConfigureAwait(false)
+                : await Imgcv2WriteStream.CreateAsync(file, plan, totalBytes, cancellationToken).ConfigureAwait(false);
+            foreach (string note in plan.OperatorNotes ?? Array.Empty<string>())
+            {
+                writer.AddLogEntry(new CopyLogEntry(DateTimeOffset.UtcNow, "Operator note: " + note));
+            }
+
+            lock (pendingLog)
+            {
+                pendingLog.ForEach(writer.AddLogEntry);
+                pendingLog.Clear();
+            }
+
+            controller?.SetJobContextUpdater(writer.ApplyJobContextChangeAsync);
+            return new Imgcv2Target(writer, controller);
         }
 
         public void AddLogEntry(CopyLogEntry entry)
         {
-            // A raw image has nowhere to keep its log; the caller's log sink already has it.
+            // A raw image has nowhere to keep its log; an .imgcv2 keeps what came before it opened.
+            if (writer is not null)
+            {
+                writer.AddLogEntry(entry);
+            }
+            else if (plan.Target.IsCompressedImage)
+            {
+                lock (pendingLog)
+                {
+                    pendingLog.Add(entry);
+                }
+            }
         }
 
         public void SetTimingSnapshotProvider(Func<CopyTimingSnapshot> provider)
@@ -162,19 +210,81 @@ public class EndpointStreamFactory : IEndpointStreamFactory
 
         public void AttachExecutionController(CopyExecutionController controller)
         {
+            this.controller = controller;
         }
 
-        public Task CompleteAsync(CopyCompletionInfo completion, CancellationToken cancellationToken)
+        public async Task CompleteAsync(CopyCompletionInfo completion, CancellationToken cancellationToken)
         {
             factory.LastCompletionInfo = completion;
-            return Task.CompletedTask;
+            if (writer is not null)
+            {
+                await writer.FinalizeAsync(completion, cancellationToken).ConfigureAwait(false);
+            }
         }
 
-        public ValueTask DisposeAsync()
+        public async ValueTask DisposeAsync()
         {
+            if (writer is not null)
+            {
+                controller?.SetJobContextUpdater(null);
+                await writer.DisposeAsync().ConfigureAwait(false);
+                writer = null;
+            }
+
             file?.Dispose();
             file = null;
-            return default;
         }
+    }
+
+    /// <summary>
+    /// The .imgcv2 target as the engine sees it: the flush the engine makes before waiting out a
+    /// pause records the Paused event (with its checkpoint), and the next write records Resumed.
+    /// </summary>
+    private sealed class Imgcv2Target(Imgcv2WriteStream writer, CopyExecutionController? controller) : Stream
+    {
+        private bool pauseRecorded;
+
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+
+        public override long Position
+        {
+            get => throw new NotSupportedException();
+            set => throw new NotSupportedException();
+        }
+
+        public override void Flush() => writer.Flush();
+
+        public override async Task FlushAsync(CancellationToken cancellationToken)
+        {
+            await writer.FlushAsync(cancellationToken).ConfigureAwait(false);
+            if (controller?.IsPaused == true && !pauseRecorded)
+            {
+                await writer.RecordSessionEventAsync(Imgcv2SessionEventType.Paused, string.Empty, cancellationToken).ConfigureAwait(false);
+                pauseRecorded = true;
+            }
+        }
+
+        public override void Write(byte[] buffer, int offset, int count) =>
+            WriteAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            if (pauseRecorded)
+            {
+                pauseRecorded = false;
+                await writer.RecordSessionEventAsync(Imgcv2SessionEventType.Resumed, string.Empty, cancellationToken).ConfigureAwait(false);
+            }
+
+            await writer.WriteAsync(buffer, offset, count, cancellationToken).ConfigureAwait(false);
+        }
+
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+        public override void SetLength(long value) => throw new NotSupportedException();
     }
 }
