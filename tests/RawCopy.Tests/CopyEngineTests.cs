@@ -111,7 +111,6 @@ public sealed class CopyEngineTests : IDisposable
         CopyEndpoint source = Image(Write("source.img", data), data.Length);
         string target = Path.Combine(directory, name);
         var controller = new CopyExecutionController();
-        Task? resumer = null;
 
         CopyCompletionInfo first = await RunAsync(
             CopyPlanFactory.Create(source, Image(target, 0, compressed), hashAlgorithms: CopyHashAlgorithm.Sha256),
@@ -121,7 +120,7 @@ public sealed class CopyEngineTests : IDisposable
                 if (p.BytesCompleted == Chunk && !controller.IsPaused)
                 {
                     controller.Pause();
-                    resumer = Task.Delay(150).ContinueWith(_ => controller.Resume());
+                    _ = Task.Delay(150).ContinueWith(_ => controller.Resume());
                 }
                 else if (p.BytesCompleted == 3 * Chunk)
                 {

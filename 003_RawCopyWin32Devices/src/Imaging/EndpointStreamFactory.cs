@@ -31,7 +31,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             case EndpointKind.ImageFile:
                 CheckImageTarget(plan, totalBytes);
                 break;
-            default:
+            case EndpointKind.PhysicalDrive:
                 // Drive targets come with the issue "Physical drives".
                 throw new NotSupportedException($"Writing to physical drive '{plan.Target.Path}' is not supported yet.");
         }
