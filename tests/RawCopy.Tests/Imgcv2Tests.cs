@@ -125,4 +125,114 @@ public sealed class Imgcv2Tests : IDisposable
         await Imgcv2MetadataReader.ValidateStructureAsync(path);
         Assert.Equal(data, await ReadLogicalAsync(path));
     }
+
+    [Fact]
+    public async Task CompletedImageAnnotatedTwiceKeepsHistoryAndData()
+    {
+        byte[] data = SourceBytes(4);
+        JobContextChangeRequest staged = new(DateTimeOffset.UtcNow, "CASE-1", "Initial notes.", ImportedFromPreStart: true);
+        string path = await WriteImageAsync(data, Plan(data.Length, staged: new[] { staged }), CopyCompletionStatus.Completed);
+
+        Imgcv2JobContextEntry first = await Imgcv2JobContextEditor.ApplyChangeAsync(path, new JobContextChangeRequest(DateTimeOffset.UtcNow, "CASE-2", "Initial notes.\nReviewed.", IsPostCompletionAnnotation: true, StateAtCommit: Imgcv2ContainerState.Completed));
+        await Imgcv2JobContextEditor.ApplyChangeAsync(path, new JobContextChangeRequest(DateTimeOffset.UtcNow, null, first.CurrentNotes + "\nSent to lab.", IsPostCompletionAnnotation: true, StateAtCommit: Imgcv2ContainerState.Completed));
+
+        IReadOnlyList<Imgcv2JobContextEntry> history = await Imgcv2MetadataReader.ReadJobContextHistoryAsync(path);
+        Assert.Equal(new long[] { 1, 2, 3 }, history.Select(entry => entry.RevisionNumber));
+        Assert.Equal(new[] { "CASE-1", "CASE-2", "CASE-2" }, history.Select(entry => entry.CurrentTag));
+        Assert.Contains("Reviewed.", history[2].CurrentNotes);
+        Assert.EndsWith("Sent to lab.", history[2].CurrentNotes);
+        Assert.StartsWith("Job Tag / Notes history: " + path, Imgcv2TextReportBuilder.BuildAllJobChangesText(path, history));
+
+        await Imgcv2MetadataReader.ValidateStructureAsync(path);
+        Imgcv2InspectionResult inspection = await Imgcv2MetadataReader.ReadAsync(path);
+        Assert.Equal(3, inspection.LatestJobContext.RevisionNumber);
+        Assert.Contains("Job Tag changed: 'CASE-1' -> 'CASE-2'.", inspection.LogText);
+        Assert.Contains("Copy session started.", inspection.LogText);
+        string summary = Imgcv2TextReportBuilder.BuildSummaryText(path, inspection);
+        Assert.Contains("  State: Completed", summary);
+        Assert.Contains("  Job Tag: CASE-2", summary);
+        Assert.Equal(data, await ReadLogicalAsync(path));
+    }
+
+    [Fact]
+    public async Task JobEditsWhileWritingAndWhileStoppedCarryIntoTheResumedImage()
+    {
+        byte[] data = SourceBytes(4);
+        CopyPlan plan = Plan(data.Length);
+        string path = plan.Target.Path;
+        using (FileStream file = new(path, FileMode.Create, FileAccess.ReadWrite))
+        await using (Imgcv2WriteStream writer = await CreateSmallBlockWriterAsync(file, plan, data.Length))
+        {
+            await WriteInPiecesAsync(writer, data, 0, 2 * BlockSize);
+            await writer.ApplyJobContextChangeAsync(new JobContextChangeRequest(DateTimeOffset.UtcNow, "LIVE", "During copy."), CancellationToken.None);
+            await writer.FinalizeAsync(Completion(CopyCompletionStatus.Stopped, 2 * BlockSize), CancellationToken.None);
+        }
+
+        await Imgcv2JobContextEditor.ApplyChangeAsync(path, new JobContextChangeRequest(DateTimeOffset.UtcNow, "AT-REST", "During copy.\nWhile stopped.", StateAtCommit: Imgcv2ContainerState.StoppedResumable));
+        Imgcv2InspectionResult stopped = await Imgcv2MetadataReader.ReadAsync(path);
+        Assert.Equal(Imgcv2ContainerState.StoppedResumable, stopped.Header.CurrentState);
+        Assert.True(stopped.Capabilities.CanEditJobContext);
+
+        using (FileStream file = new(path, FileMode.Open, FileAccess.ReadWrite))
+        await using (Imgcv2WriteStream writer = await Imgcv2WriteStream.ResumeAsync(file, plan))
+        {
+            await WriteInPiecesAsync(writer, data, (int)writer.CommittedLogicalBytes, data.Length);
+            await writer.FinalizeAsync(Completion(CopyCompletionStatus.Completed, data.Length), CancellationToken.None);
+        }
+
+        IReadOnlyList<Imgcv2JobContextEntry> history = await Imgcv2MetadataReader.ReadJobContextHistoryAsync(path);
+        Assert.Equal(new[] { "LIVE", "AT-REST" }, history.Select(entry => entry.CurrentTag));
+        Assert.Equal("During copy.\nWhile stopped.", (await Imgcv2MetadataReader.ReadAsync(path)).LatestJobContext.CurrentNotes);
+        Assert.Equal(data, await ReadLogicalAsync(path));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task DamagedImageIsRefusedUnlessSalvaged(bool truncate)
+    {
+        byte[] data = SourceBytes(8);
+        string path = await WriteImageAsync(data, Plan(data.Length), CopyCompletionStatus.Completed);
+        using (FileStream file = new(path, FileMode.Open, FileAccess.ReadWrite))
+        {
+            if (truncate)
+            {
+                file.SetLength(file.Length / 2);
+            }
+            else
+            {
+                // Breaks the magic of the record that starts nearest the middle of the file.
+                byte[] bytes = File.ReadAllBytes(path);
+                int middle = Enumerable.Range(bytes.Length / 2, bytes.Length / 2).First(i => bytes[i] == 'R' && bytes[i + 1] == 'E' && bytes[i + 2] == 'C' && bytes[i + 3] == '2');
+                file.Position = middle;
+                file.WriteByte((byte)'X');
+            }
+        }
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => Imgcv2MetadataReader.ValidateStructureAsync(path));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Imgcv2ReadStream.OpenAsync(path, allowDamaged: false));
+        Imgcv2DamagedSourceInfo damaged = await Imgcv2MetadataReader.InspectDamagedSourceAsync(path);
+        Assert.InRange(damaged.RecoverableLogicalBytes, BlockSize, data.Length - 1);
+        Assert.Equal(data.Length - damaged.RecoverableLogicalBytes, damaged.MissingLogicalBytes);
+
+        int recoverable = (int)damaged.RecoverableLogicalBytes;
+        byte[] salvaged = await ReadLogicalAsync(path, allowDamaged: true);
+        Assert.Equal(data.Take(recoverable), salvaged.Take(recoverable));
+        Assert.True(salvaged.Skip(recoverable).All(b => b == 0));
+    }
+
+    [Fact]
+    public async Task ResumeCheckRefusesAnotherSource()
+    {
+        byte[] data = SourceBytes(2);
+        CopyPlan plan = Plan(data.Length);
+        Imgcv2InspectionResult inspection = await Imgcv2MetadataReader.ReadAsync(await WriteImageAsync(data, plan, CopyCompletionStatus.Stopped, stopAt: BlockSize));
+
+        Assert.True(Imgcv2ResumeValidator.TryValidateSource(plan.Source, inspection, out string? reason));
+        Assert.Null(reason);
+        Assert.False(Imgcv2ResumeValidator.TryValidateSource(Plan(data.Length, serial: "SN-2").Source, inspection, out reason));
+        Assert.Contains("serial number 'SN-1'", reason);
+        Assert.False(Imgcv2ResumeValidator.TryValidateSource(Plan(data.Length + 512).Source, inspection, out reason));
+        Assert.Contains("size", reason);
+    }
 }

@@ -26,7 +26,7 @@ public static class Imgcv2JobContextEditor
     {
         // FileShare.None keeps any other handle from reading or writing the image while records
         // are appended and the header is patched.
-        await using FileStream stream = new FileStream(
+        using FileStream stream = new FileStream(
             path,
             FileMode.Open,
             FileAccess.ReadWrite,
@@ -68,8 +68,8 @@ public static class Imgcv2JobContextEditor
         }
 
         if (header.CurrentState is not (
-            Imgcv2ContainerState.Incomplete or
-            Imgcv2ContainerState.InterruptedRecoverable or
+            Imgcv2ContainerState.Writing or
+            Imgcv2ContainerState.StoppedResumable or
             Imgcv2ContainerState.Paused))
         {
             throw new InvalidOperationException($"imgcv2 job edits are not supported while the image is in state '{header.CurrentState}'.");
@@ -346,10 +346,10 @@ public static class Imgcv2JobContextEditor
         // The existing footer flags are kept, and the retained-content flags are set because the
         // new metadata carries those sections.
         Imgcv2FooterFlags footerFlags = (inspection.Footer?.Flags ?? Imgcv2FooterFlags.None)
-            | Imgcv2FooterFlags.JobContextRetained
-            | Imgcv2FooterFlags.StatisticsRetained
-            | Imgcv2FooterFlags.NotesRetained
-            | Imgcv2FooterFlags.LogTextRetained;
+            | Imgcv2FooterFlags.JobContextCurrentPresent
+            | Imgcv2FooterFlags.FooterMetadataPresent
+            | Imgcv2FooterFlags.AnnotationAmendmentsPresent
+            | Imgcv2FooterFlags.LogPresent;
 
         Imgcv2CompletionFooterTrailer completionFooter = new Imgcv2CompletionFooterTrailer(
             Imgcv2ContainerState.Completed,
@@ -443,7 +443,7 @@ public static class Imgcv2JobContextEditor
         // the timestamp, using the original line endings rather than the normalized ones.
         if (!string.IsNullOrWhiteSpace(appended))
         {
-            string normalizedAppended = appended.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+            string normalizedAppended = appended.Replace("\r\n", "\n").Replace('\r', '\n');
             if (!normalizedAppended.Contains('\n'))
             {
                 parts.Add($"[{timestampLocal:yyyy-MM-dd HH:mm:ss zzz}] {normalizedAppended}");
@@ -622,7 +622,7 @@ public static class Imgcv2JobContextEditor
         await Imgcv2Serializer.WriteCommonRecordHeaderAsync(
             stream,
             new Imgcv2CommonRecordHeader(
-                Imgcv2RecordType.JobContextRecord,
+                Imgcv2RecordType.JobContext,
                 1,
                 0,
                 32,
@@ -643,7 +643,7 @@ public static class Imgcv2JobContextEditor
         await Imgcv2Serializer.WriteCommonRecordHeaderAsync(
             stream,
             new Imgcv2CommonRecordHeader(
-                Imgcv2RecordType.LogChunkRecord,
+                Imgcv2RecordType.LogChunk,
                 1,
                 0,
                 32,
@@ -663,7 +663,7 @@ public static class Imgcv2JobContextEditor
         await Imgcv2Serializer.WriteCommonRecordHeaderAsync(
             stream,
             new Imgcv2CommonRecordHeader(
-                Imgcv2RecordType.CheckpointRecord,
+                Imgcv2RecordType.Checkpoint,
                 1,
                 0,
                 32,
@@ -683,7 +683,7 @@ public static class Imgcv2JobContextEditor
         await Imgcv2Serializer.WriteCommonRecordHeaderAsync(
             stream,
             new Imgcv2CommonRecordHeader(
-                Imgcv2RecordType.SessionEventRecord,
+                Imgcv2RecordType.SessionEvent,
                 1,
                 0,
                 32,
