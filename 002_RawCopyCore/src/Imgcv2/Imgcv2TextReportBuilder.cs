@@ -23,7 +23,7 @@ public static class Imgcv2TextReportBuilder
         Title(text, "Format");
         Line(text, "Version", $"{inspection.Capabilities.DisplayVersion} (profile {inspection.Capabilities.ProfileName})");
         Line(text, "State", header.CurrentState.ToString());
-        Line(text, "Logical size", $"{Bytes(header.LogicalImageSizeBytes)} in {header.LogicalBlockCount:N0} blocks of {Bytes(header.BlockSizeBytes)}");
+        Line(text, "Logical size", $"{Bytes(header.LogicalImageSizeBytes)} in {header.LogicalBlockCount:N0} block(s) of {Bytes(header.BlockSizeBytes)}");
         Line(text, "Compression", $"{header.CompressionAlgorithm}; zero precheck {header.ZeroPrecheckBytes} bytes, sample {header.SampleSizeBytes} bytes, sample threshold {header.SampleCompressedThresholdBytes} bytes, fallback below {header.CompressionFallbackThresholdPercent}% saving");
         Line(text, "Flags", header.Flags.ToString());
         Line(text, "Session", header.SessionId.ToString());
@@ -31,7 +31,7 @@ public static class Imgcv2TextReportBuilder
         Line(text, "Source start offset", Bytes(header.SourceStartOffsetBytes));
 
         Title(text, "Progress");
-        Line(text, "Committed", $"{Bytes(header.LatestCommittedTargetLogicalOffsetBytes - header.TargetStartOffsetBytes)} ({header.LatestCommittedLogicalBlockIndex:N0} blocks), source offset {header.LatestCommittedSourceOffsetBytes:N0}");
+        Line(text, "Committed", $"{Bytes(header.LatestCommittedTargetLogicalOffsetBytes - header.TargetStartOffsetBytes)} ({header.LatestCommittedLogicalBlockIndex:N0} block(s)), source offset {header.LatestCommittedSourceOffsetBytes:N0}");
         if (inspection.LatestCheckpoint is { } checkpoint)
         {
             Line(text, "Latest checkpoint", $"{Time(checkpoint.TimestampUnixMilliseconds)}, state {checkpoint.ContainerState}, active {Duration(checkpoint.ActiveCopyElapsedMilliseconds)}, paused {Duration(checkpoint.PausedElapsedMilliseconds)}");
@@ -97,7 +97,7 @@ public static class Imgcv2TextReportBuilder
         Imgcv2FormatCapabilities capabilities = inspection.Capabilities;
         Title(text, "Capabilities");
         Line(text, "Use as source", YesNo(capabilities.CanReadAsSource));
-        Line(text, "Resume", YesNo(capabilities.CanResume));
+        Line(text, "Resumable format", YesNo(capabilities.CanResume));
         Line(text, "Edit Job Tag / Notes", YesNo(capabilities.CanEditJobContext));
         Line(text, "Annotate completed image", YesNo(capabilities.CanAnnotateCompletedImage));
         return text.ToString();
