@@ -1,4 +1,5 @@
 using RawCopy.Core;
+using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
 using RawCopy.Win32.Imaging;
 
@@ -96,6 +97,8 @@ public sealed class PhysicalDriveTests : IDisposable
         Assert.Equal(CopyCompletionStatus.Completed, toImage.Status);
         Assert.Equal(CopyCompletionStatus.Completed, toDrive.Status);
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(directory, "PhysicalDrive2.img")));
+        // The source volumes' flush events are recorded in the image with their detail.
+        Assert.Contains(@"Flushed source volume E:\.", (await Imgcv2MetadataReader.ReadAsync(image)).LogText);
     }
 
     [Theory]
