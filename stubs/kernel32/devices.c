@@ -24,6 +24,7 @@ typedef int BOOL;
 
 #define ERROR_INVALID_FUNCTION 1
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_TOO_MANY_OPEN_FILES 4
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_NO_MORE_FILES 18
@@ -310,7 +311,7 @@ void *CreateFileW(const uint16_t *fileName, uint32_t desiredAccess, uint32_t sha
         {
             if (fd >= 0)
                 close(fd);
-            return fail(ERROR_ACCESS_DENIED), INVALID_HANDLE;
+            return fail(fd >= 0 ? ERROR_TOO_MANY_OPEN_FILES : ERROR_ACCESS_DENIED), INVALID_HANDLE;
         }
         fd_drive[fd] = number + 1;
         fd_sector[fd] = drive.sector;
