@@ -693,8 +693,8 @@ Utilities
 
         // Commas and underscores are removed wherever they appear, so "1,048,576" and "1_048_576"
         // both become 1048576. Decimal points are not removed, so "1.5G" fails.
-        var normalized = text.Trim().Replace(",", string.Empty, StringComparison.Ordinal)
-            .Replace("_", string.Empty, StringComparison.Ordinal);
+        var normalized = text.Trim().Replace(",", string.Empty)
+            .Replace("_", string.Empty);
         long multiplier = 1;
 
         // A single trailing letter is a binary unit: "4K" is 4096 and "2G" is 2147483648. Any
@@ -756,7 +756,7 @@ Utilities
         var parsed = new List<long>();
         // Empty entries are dropped and items trimmed, so "4096, ,8K" gives [4096, 8192]. Order
         // and duplicates are kept as given.
-        foreach (var part in text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in text.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             var trimmed = part.Trim();
             if (!TryParseByteSize(trimmed, out var value))

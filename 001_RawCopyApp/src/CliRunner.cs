@@ -77,7 +77,7 @@ internal static class CliRunner
         List<JobContextChangeRequest> stagedJobContextChanges = new();
         long sourceOffsetBytes = options.SourceOffsetBytes ?? 0L;
         long targetOffsetBytes = options.TargetOffsetBytes ?? 0L;
-        ExistingTargetMode existingTargetMode = ExistingTargetMode.ValidateBeforeStart;
+        ExistingTargetMode existingTargetMode = ExistingTargetMode.CreateNew;
 
         if (options.SimulatePhysicalSource)
             operatorNotes.Add("CLI simulated physical source mode enabled for file-backed testing.");
@@ -88,7 +88,7 @@ internal static class CliRunner
         if (options.TargetMode == CliTargetMode.ReadOnly)
             operatorNotes.Add("CLI selected Read Only mode. No output image will be written.");
 
-        if (target.Kind == EndpointKind.File && File.Exists(target.Path))
+        if (target.Kind == EndpointKind.ImageFile && File.Exists(target.Path))
         {
             if (options.Resume)
             {
@@ -111,7 +111,7 @@ internal static class CliRunner
                     if (existingHashAlgorithms != copyHashAlgorithms)
                         throw new InvalidOperationException($"The existing .imgcv2 target was created with hashing selection '{CopyHashingSession.FormatAlgorithms(existingHashAlgorithms)}'. Current selection is '{CopyHashingSession.FormatAlgorithms(copyHashAlgorithms)}'. Resume requires the same hashing selection.");
 
-                    existingTargetMode = ExistingTargetMode.ResumeCheckpoint;
+                    existingTargetMode = ExistingTargetMode.Resume;
                     // On resume the offsets from the command line are replaced by the latest
                     // committed checkpoint, so any --source-offset or --target-offset given with
                     // --resume has no effect on a compressed target.
@@ -123,7 +123,7 @@ internal static class CliRunner
                 {
                     // A physical-drive source is refused here because only the compressed format
                     // keeps a checkpoint that can be checked against the source.
-                    if (source.Kind == EndpointKind.PhysicalDevice)
+                    if (source.Kind == EndpointKind.PhysicalDrive)
                         throw new InvalidOperationException("Resuming an existing raw .img target is not supported for physical-drive sources. Use .imgcv2 for resumable physical-drive acquisitions, or start a new raw image with --overwrite.");
 
                     long existingLength = new FileInfo(target.Path).Length;
@@ -132,7 +132,7 @@ internal static class CliRunner
                     if (existingLength < 0 || existingLength > source.Identity.SizeBytes)
                         throw new InvalidOperationException("The existing raw image is larger than the selected source and cannot be resumed safely.");
 
-                    existingTargetMode = ExistingTargetMode.ResumeCheckpoint;
+                    existingTargetMode = ExistingTargetMode.Resume;
                     // For a raw target the existing file length is taken as both offsets. For
                     // example, a 4,194,304-byte partial image resumes reading the source at byte
                     // 4,194,304 and appends at the same position, which assumes the image was
@@ -144,7 +144,7 @@ internal static class CliRunner
             }
             else if (options.Overwrite)
             {
-                existingTargetMode = ExistingTargetMode.StartNew;
+                existingTargetMode = ExistingTargetMode.Overwrite;
                 operatorNotes.Add("CLI selected Start New for existing " + (target.IsCompressedImage ? ".imgcv2" : "raw image") + " target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
             }
             else
@@ -157,7 +157,7 @@ internal static class CliRunner
             throw new InvalidOperationException("--resume requires an existing target file.");
         }
 
-        if (target.Kind == EndpointKind.File && target.IsCompressedImage)
+        if (target.Kind == EndpointKind.ImageFile && target.IsCompressedImage)
         {
             // Job tag and notes are staged only for compressed file targets; raw images have
             // nowhere to store them, so these options are ignored for raw output.
@@ -170,7 +170,7 @@ internal static class CliRunner
                     notesText,
                     true,
                     false,
-                    Imgcv2ContainerState.Created));
+                    Imgcv2ContainerState.Writing));
             }
         }
 
@@ -245,12 +245,12 @@ internal static class CliRunner
                 WriteInfo(CopyHashingSession.FormatAlgorithms(hashResult.Algorithm) + ": " + hashResult.HexDigest);
         }
 
-        // Exit codes: 0 completed, 4 completed with issues, 3 any other outcome. The catch in
+        // Exit codes: 0 completed, 4 stopped for resume, 3 any other outcome. The catch in
         // RunAsync also returns 3 for a failed copy and 2 for other commands.
         return completion.Status switch
         {
             CopyCompletionStatus.Completed => 0,
-            CopyCompletionStatus.SuccessWithIssues => 4,
+            CopyCompletionStatus.Stopped => 4,
             _ => 3
         };
     }
@@ -334,7 +334,7 @@ internal static class CliRunner
                     tag,
                     notes,
                     false,
-                    inspection.Header.CurrentState == Imgcv2ContainerState.Verified,
+                    inspection.Header.CurrentState == Imgcv2ContainerState.Completed,
                     inspection.Header.CurrentState),
                 CancellationToken.None)
             .ConfigureAwait(false);
@@ -399,7 +399,7 @@ internal static class CliRunner
                 sourceInfo?.Removable ?? false);
 
             return new CopyEndpoint(
-                EndpointKind.File,
+                EndpointKind.ImageFile,
                 sourcePath,
                 copyIdentitySourceIdentity,
                 true,
@@ -425,15 +425,15 @@ internal static class CliRunner
                 "IMAGE-IMGC",
                 1024 * 1024,
                 false);
-            return new CopyEndpoint(EndpointKind.File, sourcePath, sourceIdentity, false, null, null, allowDamagedSource: false);
+            return new CopyEndpoint(EndpointKind.ImageFile, sourcePath, sourceIdentity, false, null, null, AllowDamagedImageAsSource: false);
         }
 
         FileInfo info = new(sourcePath);
         // Simulated physical mode changes only how a plain file is presented (kind, bus type,
         // volumes) so physical-drive code paths can be tested without real hardware.
         EndpointKind kind = presentedAsPhysical
-            ? EndpointKind.PhysicalDevice
-            : EndpointKind.File;
+            ? EndpointKind.PhysicalDrive
+            : EndpointKind.ImageFile;
         string busType = presentedAsPhysical
             ? "SIMULATED-PHYSICAL"
             : "IMAGE-RAW";
@@ -459,7 +459,7 @@ internal static class CliRunner
         if (options.TargetMode == CliTargetMode.ReadOnly)
         {
             return new CopyEndpoint(
-                EndpointKind.ReadOnlyVerify,
+                EndpointKind.ReadOnlyTarget,
                 "Read Only",
                 new DeviceIdentity("Read Only", string.Empty, string.Empty, 0, 512, "READ-ONLY", 1024 * 1024, false),
                 false,
@@ -484,7 +484,7 @@ internal static class CliRunner
             1024 * 1024,
             false);
 
-        return new CopyEndpoint(EndpointKind.File, targetPath, identity, compressed, null, null, false);
+        return new CopyEndpoint(EndpointKind.ImageFile, targetPath, identity, compressed, null, null, false);
     }
 
     private static async Task<string?> ReadNotesAsync(CliCommandLine options)

@@ -19,9 +19,9 @@ internal static class ImgcResearchSetGenerator
 
         var artifacts = new List<ImgcResearchArtifact>();
 
-        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-zero-32MiB.img", StandardCaseSizeBytes, global::RawCopy.Core.Diagnostics.CliTestImageLayout.Zero, seed, "All-zero image. Expected to exercise legacy 'omg!' zero-block records only.", cancellationToken).ConfigureAwait(false));
-        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-ff-32MiB.img", StandardCaseSizeBytes, global::RawCopy.Core.Diagnostics.CliTestImageLayout.Ff, seed, "All-0xFF image. Useful for checking whether legacy .imgc emits compressed blocks for highly repetitive non-zero data.", cancellationToken).ConfigureAwait(false));
-        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-random-32MiB.img", StandardCaseSizeBytes, global::RawCopy.Core.Diagnostics.CliTestImageLayout.Random, seed, "Pseudo-random image. Expected to produce incompressible 'lol!' blocks.", cancellationToken).ConfigureAwait(false));
+        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-zero-32MiB.img", StandardCaseSizeBytes, CliTestImageLayout.Zero, seed, "All-zero image. Expected to exercise legacy 'omg!' zero-block records only.", cancellationToken).ConfigureAwait(false));
+        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-ff-32MiB.img", StandardCaseSizeBytes, CliTestImageLayout.Ff, seed, "All-0xFF image. Useful for checking whether legacy .imgc emits compressed blocks for highly repetitive non-zero data.", cancellationToken).ConfigureAwait(false));
+        artifacts.Add(await CreateStandardCaseAsync(root, "imgc-research-random-32MiB.img", StandardCaseSizeBytes, CliTestImageLayout.Random, seed, "Pseudo-random image. Expected to produce incompressible 'lol!' blocks.", cancellationToken).ConfigureAwait(false));
         artifacts.Add(await CreateMixed64kCaseAsync(root, seed, cancellationToken).ConfigureAwait(false));
         artifacts.Add(await CreateOddTailCaseAsync(root, seed, cancellationToken).ConfigureAwait(false));
 
@@ -32,7 +32,7 @@ internal static class ImgcResearchSetGenerator
         return artifacts;
     }
 
-    private static async Task<ImgcResearchArtifact> CreateStandardCaseAsync(string root, string fileName, long sizeBytes, global::RawCopy.Core.Diagnostics.CliTestImageLayout layout, int seed, string purpose, CancellationToken cancellationToken)
+    private static async Task<ImgcResearchArtifact> CreateStandardCaseAsync(string root, string fileName, long sizeBytes, CliTestImageLayout layout, int seed, string purpose, CancellationToken cancellationToken)
     {
         var path = Path.Combine(root, fileName);
         await TestImageGenerator.CreateAsync(path, sizeBytes, layout, seed, cancellationToken).ConfigureAwait(false);
@@ -47,7 +47,7 @@ internal static class ImgcResearchSetGenerator
         // that share the seed, while keeping it repeatable for a given seed.
         var random = new Random(unchecked(seed ^ 0x5A17));
 
-        await using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan);
+        using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan);
         // 512 blocks of 64 KiB make exactly 32 MiB, the same size as the standard cases. Each run
         // of four blocks cycles through zero, 0xFF, pattern and random.
         for (long blockIndex = 0; blockIndex < 512; blockIndex++)
@@ -59,17 +59,17 @@ internal static class ImgcResearchSetGenerator
             await stream.WriteAsync(block, cancellationToken).ConfigureAwait(false);
         }
 
-        // The flush comes before the hash is computed. The stream is disposed only after
-        // FinalizeArtifactAsync returns, and the read below opens the file with FileShare.Read
-        // while this writer still holds it open.
+        // The flush and close come before the hash is computed, because the read below opens the
+        // file with FileShare.Read, which a writer still holding it open would refuse.
         await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+        stream.Dispose();
         return await FinalizeArtifactAsync(path, "Alternating 64 KiB legacy-style blocks: zero, 0xFF, deterministic pattern, pseudo-random. Useful for inspecting per-block .imgc record behavior against the old 64 KiB block size.", cancellationToken).ConfigureAwait(false);
     }
 
     private static async Task<ImgcResearchArtifact> CreateOddTailCaseAsync(string root, int seed, CancellationToken cancellationToken)
     {
         var path = Path.Combine(root, "imgc-research-odd-tail-sectortext.img");
-        await TestImageGenerator.CreateAsync(path, OddTailCaseSizeBytes, global::RawCopy.Core.Diagnostics.CliTestImageLayout.SectorText, seed, cancellationToken).ConfigureAwait(false);
+        await TestImageGenerator.CreateAsync(path, OddTailCaseSizeBytes, CliTestImageLayout.SectorText, seed, cancellationToken).ConfigureAwait(false);
         return await FinalizeArtifactAsync(path, "Sector-text image with a non-64 KiB tail (+12,345 bytes). Useful for validating final partial-block handling in legacy .imgc.", cancellationToken).ConfigureAwait(false);
     }
 
@@ -125,9 +125,9 @@ internal static class ImgcResearchSetGenerator
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
         using var sha256 = SHA256.Create();
-        var hash = await sha256.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
+        var hash = sha256.ComputeHash(stream);
         // The hash is written as uppercase hex, 64 characters for SHA-256.
         return Convert.ToHexString(hash);
     }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using RawCopy.Core;
-using RawCopy.Core.Hashing;
 using RawCopy.Win32.Devices;
 using RawCopy.Win32.Imaging;
 
@@ -26,10 +25,10 @@ internal static class Program
             return;
         }
 
-        // The DPI mode is set before any window is created; command-line runs also pass through
-        // here, because the runner may show dialogs.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
-        ApplicationConfiguration.Initialize();
+        // The visual styles are set before any window is created; command-line runs also pass
+        // through here, because the runner may show dialogs.
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
 
         var settingsStore = new AppSettingsStore();
         if (options.ResetEula)
@@ -92,7 +91,7 @@ internal static class Program
             RawCopy.Win32.Security.WindowsSecurity.IsRunningAsAdministrator(),
             launchMode: "ui"));
 
-        Application.Run(new MainForm(catalog, copyEngine, streamFactory, settingsStore, enableStartupWorkflow: true));
+        Application.Run(new MainForm(catalog, copyEngine, streamFactory, settingsStore, autoRefreshOnLoad: true));
     }
 
     private static void ShowHelpOrError(string text, bool showHelp, bool cliRequested, bool nonInteractive)

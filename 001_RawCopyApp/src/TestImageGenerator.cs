@@ -26,7 +26,7 @@ internal static class TestImageGenerator
             Directory.CreateDirectory(directory);
         }
 
-        await using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, FileOptions.SequentialScan);
+        using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, FileOptions.SequentialScan);
         var buffer = GC.AllocateUninitializedArray<byte>(BufferSize);
         var random = new Random(seed);
         long chunkIndex = 0;

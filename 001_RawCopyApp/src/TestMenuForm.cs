@@ -317,7 +317,7 @@ public sealed class TestMenuForm : Form
             // CreateNew never overwrites a file. Together with CreateUniqueOutputPath, an existing
             // artifact causes an IOException instead of data loss.
             FileStream stream = new(outputPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, RawChunkSize, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            await using (stream)
+            using (stream)
             {
                 // The loop ends only through cancellation, a full disk or another failure. Every
                 // exit is handled by the catch blocks below.
@@ -397,7 +397,7 @@ public sealed class TestMenuForm : Form
         // the logical size written below.
         CopyEndpoint source = CreateBenchmarkSource(profileName);
         CopyEndpoint target = CreateBenchmarkTarget(outputPath);
-        CopyPlan plan = CopyPlanFactory.Create(source, target, 0, 0, ExistingTargetMode.Minimize, exactCopy: false);
+        CopyPlan plan = CopyPlanFactory.Create(source, target, 0, 0, ExistingTargetMode.CreateNew, allowUnlockedSourceRead: false);
         long bytesWritten = 0;
         DateTimeOffset startedUtc = DateTimeOffset.UtcNow;
         Stopwatch stopwatch = Stopwatch.StartNew();
@@ -411,7 +411,7 @@ public sealed class TestMenuForm : Form
                 FileShare.Read,
                 BenchmarkChunkSize,
                 FileOptions.SequentialScan | FileOptions.Asynchronous);
-            await using (stream)
+            using (stream)
             await using (Imgcv2WriteStream writer = await Imgcv2WriteStream.CreateAsync(stream, plan, BenchmarkLogicalSizeBytes, cancellationToken).ConfigureAwait(false))
             {
                 writer.AddLogEntry(new CopyLogEntry(startedUtc, $"Test-menu benchmark profile: {profileName}."));
@@ -479,7 +479,7 @@ public sealed class TestMenuForm : Form
     {
 
         return new CopyEndpoint(
-            EndpointKind.RawDevice,
+            EndpointKind.PhysicalDrive,
             $"benchmark://{profileName}",
             new DeviceIdentity(
                 profileName,
@@ -496,7 +496,7 @@ public sealed class TestMenuForm : Form
     private static CopyEndpoint CreateBenchmarkTarget(string path)
     {
         return new CopyEndpoint(
-            EndpointKind.RawDevice,
+            EndpointKind.ImageFile,
             path,
             new DeviceIdentity(
                 Path.GetFileName(path),
@@ -522,7 +522,7 @@ public sealed class TestMenuForm : Form
             ? 0
             : bytesWritten / elapsed.TotalSeconds;
         return new CopyCompletionInfo(
-            CopyCompletionStatus.Succeeded,
+            CopyCompletionStatus.Completed,
             startedUtc,
             stoppedUtc,
             elapsed,
@@ -582,7 +582,7 @@ public sealed class TestMenuForm : Form
     {
         if (clearFirst)
         {
-            Array.Clear(buffer);
+            Array.Clear(buffer, 0, buffer.Length);
         }
 
         int sectorCount = buffer.Length / SectorSize;
