@@ -55,6 +55,8 @@ public sealed class EulaDialog : Form
         Controls.Add(buttonPanel);
         AcceptButton = acceptButton;
         CancelButton = declineButton;
+        // The text box takes the focus first; it should not show the whole agreement selected.
+        Shown += (_, _) => agreementTextBox.Select(0, 0);
     }
 
     private static string ReadAgreementText()
