@@ -62,20 +62,19 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task ResearchSetIsMadeAndCheckedAgainstItsImgcFiles()
+    public async Task ResearchSetCheckComparesEachImgcWithItsRawImage()
     {
-        string set = P("set");
-        Assert.Equal(0, await Run("--make-imgc-research-set", set));
-        Assert.Equal(6, Directory.GetFiles(set).Length);
+        // (The research set itself is five fixed 32 MiB images, too large for a quick test.)
+        byte[] container = LegacyImgcTests.Container(LegacyImgcTests.Record("omg!", LegacyImgcTests.ZeroPayload(100_000)), LegacyImgcTests.Record("lol!", LegacyImgcTests.AbcdTwiceBlock));
+        File.WriteAllBytes(P("good.imgc"), container);
+        File.WriteAllBytes(P("good.img"), new byte[100_000].Concat("ABCDABCD"u8.ToArray()).ToArray());
+        File.WriteAllBytes(P("bad.imgc"), container);
+        File.WriteAllBytes(P("bad.img"), new byte[100_008]);
+        Assert.Equal(2, await Run("--verify-imgc-research-set", directory));
 
-        // The zero image as a legacy container of one zero record; the 0xFF image wrongly as one too.
-        byte[] zeroRecord = LegacyImgcTests.Record("omg!", LegacyImgcTests.ZeroPayload(32L * 1024 * 1024));
-        File.WriteAllBytes(Path.Combine(set, "imgc-research-zero-32MiB.imgc"), LegacyImgcTests.Container(zeroRecord));
-        Assert.Equal(0, await Run("--verify-imgc-research-set", set));
-        Assert.Equal(Sha256(Path.Combine(set, "imgc-research-zero-32MiB.img")), Sha256(Path.Combine(set, "imgc-research-zero-32MiB.decoded.img")));
-
-        File.WriteAllBytes(Path.Combine(set, "imgc-research-ff-32MiB.imgc"), LegacyImgcTests.Container(zeroRecord));
-        Assert.Equal(2, await Run("--verify-imgc-research-set", set));
+        File.Delete(P("bad.imgc"));
+        Assert.Equal(0, await Run("--verify-imgc-research-set", directory));
+        Assert.Equal(Sha256(P("good.img")), Sha256(P("good.decoded.img")));
     }
 
     [Fact]
@@ -112,18 +111,24 @@ public sealed class CliTests : IDisposable
         string source = await MakeSource();
         File.WriteAllText(P("notes.txt"), "first notes");
         Assert.Equal(0, await Run("--run", "--source", source, "--target", P("a.imgcv2"), "--hash", "sha256", "--job-tag", "CASE-1", "--notes-file", P("notes.txt")));
-        Assert.Equal(0, await Run("--annotate", P("a.imgcv2"), "--notes-text", "later notes"));
+        Assert.Equal(0, await Run("--annotate", P("a.imgcv2"), "--job-tag", "CASE-2"));
         Assert.Equal(0, await Run("--inspect", P("a.imgcv2"), "--dump-metadata", P("meta.txt"), "--dump-log", P("log.txt"), "--dump-job-history", P("history.txt"), "--dump-latest-job", P("latest.txt")));
 
         Assert.Contains(P("a.imgcv2"), File.ReadAllText(P("meta.txt")));
         Assert.NotEqual("No embedded log found.", File.ReadAllText(P("log.txt")));
         string history = File.ReadAllText(P("history.txt"));
         Assert.Contains("first notes", history);
-        Assert.Contains("later notes", history);
-        Assert.Contains("CASE-1", File.ReadAllText(P("latest.txt")));
+        Assert.Contains("CASE-1", history);
+        Assert.Contains("CASE-2", File.ReadAllText(P("latest.txt")));
 
         Assert.Equal(0, await Run("--run", "--source", P("a.imgcv2"), "--target", P("back.img")));
         Assert.Equal(Sha256(source), Sha256(P("back.img")));
+
+        // A cut-off container is refused as a source unless salvage is allowed; its missing tail reads as zeros.
+        File.WriteAllBytes(P("cut.imgcv2"), File.ReadAllBytes(P("a.imgcv2")).Take(1024 * 1024).ToArray());
+        Assert.Equal(3, await Run("--run", "--source", P("cut.imgcv2"), "--target", P("cut.img")));
+        Assert.Equal(0, await Run("--run", "--source", P("cut.imgcv2"), "--target", P("cut.img"), "--allow-damaged-imgcv2"));
+        Assert.Equal(new FileInfo(source).Length, new FileInfo(P("cut.img")).Length);
     }
 
     [Theory]
