@@ -31,13 +31,11 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             case EndpointKind.ImageFile:
                 CheckImageTarget(plan, totalBytes);
                 break;
-            case EndpointKind.PhysicalDrive:
-                // Drive targets come with the issue "Physical drives".
-                throw new NotSupportedException($"Writing to physical drive '{plan.Target.Path}' is not supported yet.");
         }
 
-        // A drive source has its volumes locked here by the issue "Physical drives".
-        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan, totalBytes));
+        // The drives' volumes are locked before any byte moves; a volume that refuses its lock
+        // throws VolumeLockException here.
+        return Task.FromResult<ICopyExecutionSession>(new CopySession(this, plan, totalBytes, DriveVolumeLocks.Acquire(plan, logProgress)));
     }
 
     public virtual async Task<Stream> OpenSourceReadAsync(CopyEndpoint endpoint, CancellationToken cancellationToken)
@@ -45,8 +43,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         ArgumentNullException.ThrowIfNull(endpoint);
         if (endpoint.Kind == EndpointKind.PhysicalDrive)
         {
-            // Drive sources come with the issue "Physical drives".
-            throw new NotSupportedException($"Reading physical drive '{endpoint.Path}' is not supported yet.");
+            return PhysicalDriveStream.Open(endpoint.Path, writable: false);
         }
 
         if (HasExtension(endpoint.Path, ".imgcv2"))
@@ -136,16 +133,18 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         private readonly EndpointStreamFactory factory;
         private readonly CopyPlan plan;
         private readonly long totalBytes;
+        private readonly DriveVolumeLocks driveLocks;
         private readonly List<CopyLogEntry> pendingLog = new();
         private CopyExecutionController? controller;
         private Stream? file;
         private Imgcv2WriteStream? writer;
 
-        public CopySession(EndpointStreamFactory factory, CopyPlan plan, long totalBytes)
+        public CopySession(EndpointStreamFactory factory, CopyPlan plan, long totalBytes, DriveVolumeLocks driveLocks)
         {
             this.factory = factory;
             this.plan = plan;
             this.totalBytes = totalBytes;
+            this.driveLocks = driveLocks;
         }
 
         public async Task<Stream> OpenTargetWriteAsync(CancellationToken cancellationToken)
@@ -153,6 +152,13 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             if (plan.Target.Kind == EndpointKind.ReadOnlyTarget)
             {
                 return Stream.Null;
+            }
+
+            if (plan.Target.Kind == EndpointKind.PhysicalDrive)
+            {
+                file = PhysicalDriveStream.Open(plan.Target.Path, writable: true);
+                file.Seek(plan.TargetOffsetBytes, SeekOrigin.Begin);
+                return file;
             }
 
             FileMode mode = plan.ExistingTargetMode switch
@@ -172,6 +178,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             writer = plan.ExistingTargetMode == ExistingTargetMode.Resume
                 ? await Imgcv2WriteStream.ResumeAsync(file, plan, cancellationToken).ConfigureAwait(false)
                 : await Imgcv2WriteStream.CreateAsync(file, plan, totalBytes, cancellationToken).ConfigureAwait(false);
+            await driveLocks.RecordSessionEventsAsync(writer, cancellationToken).ConfigureAwait(false);
             foreach (string note in plan.OperatorNotes ?? Array.Empty<string>())
             {
                 writer.AddLogEntry(new CopyLogEntry(DateTimeOffset.UtcNow, "Operator note: " + note));
@@ -233,6 +240,8 @@ public class EndpointStreamFactory : IEndpointStreamFactory
 
             file?.Dispose();
             file = null;
+            // The volume locks last until the target is closed.
+            driveLocks.Dispose();
         }
     }
 
