@@ -12,6 +12,7 @@ namespace RawCopy.Tests;
 public sealed class CliTests : IDisposable
 {
     private readonly string directory = Path.Combine(Path.GetTempPath(), "rawcopy-cli-" + Guid.NewGuid().ToString("N"));
+    private readonly string? previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly AppSettingsStore settingsStore;
 
     public CliTests()
@@ -21,7 +22,11 @@ public sealed class CliTests : IDisposable
         settingsStore = new AppSettingsStore();
     }
 
-    public void Dispose() => Directory.Delete(directory, recursive: true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        Directory.Delete(directory, recursive: true);
+    }
 
     private string P(string name) => Path.Combine(directory, name);
 
