@@ -36,6 +36,72 @@ namespace RawCopy.App
         public BugReportSelectionState Selection { get; private set; }
 
         /// <summary>
+        /// Starts from the last selection used, or from the defaults when there is none.
+        /// </summary>
+        public BugReportSelectionDialog(BugReportSelectionState? lastSelection)
+        {
+            introLabel = new Label
+            {
+                AutoSize = false,
+                Text = "Choose what the bug report includes. The next step shows the exact report; nothing is sent before you press Send there.",
+            };
+            includeSessionLogCheckBox = new CheckBox { Text = "Session log", AutoSize = true };
+            includeSourcePathCheckBox = new CheckBox { Text = "Source path", AutoSize = true };
+            includeTargetPathCheckBox = new CheckBox { Text = "Target path", AutoSize = true };
+            includeAppAndOsVersionCheckBox = new CheckBox { Text = "App and OS version", AutoSize = true };
+            includeDesktopResolutionCheckBox = new CheckBox { Text = "Desktop resolution", AutoSize = true };
+            includeScreenshotCheckBox = new CheckBox { Text = "Screenshot of the window (PNG)", AutoSize = true };
+            includeCurrentStateSummaryCheckBox = new CheckBox { Text = "Current state summary", AutoSize = true };
+            includeJobTagCheckBox = new CheckBox { Text = "Job Tag", AutoSize = true };
+            includeJobNotesCheckBox = new CheckBox { Text = "Job notes", AutoSize = true };
+            redactFileNamesCheckBox = new CheckBox { Text = "Redact file names (the screenshot is sent as it is)", AutoSize = true };
+            commentLabel = new Label { Text = "What went wrong?", AutoSize = true };
+            commentTextBox = new TextBox
+            {
+                Multiline = true,
+                AcceptsReturn = true,
+                ScrollBars = ScrollBars.Vertical,
+            };
+            nextButton = new Button { Text = "Continue" };
+            cancelButton = new Button { Text = "Cancel" };
+
+            Text = "Submit Bug Report";
+            StartPosition = FormStartPosition.CenterParent;
+            MinimumSize = new Size(640, 760);
+            Size = new Size(720, 820);
+            BackColor = BackgroundColor;
+            ForeColor = TextPrimaryColor;
+            Font = new Font("Segoe UI", 9.5f, FontStyle.Regular, GraphicsUnit.Point);
+            CancelButton = cancelButton;
+
+            Controls.AddRange(new Control[]
+            {
+                introLabel,
+                includeSessionLogCheckBox,
+                includeSourcePathCheckBox,
+                includeTargetPathCheckBox,
+                includeAppAndOsVersionCheckBox,
+                includeDesktopResolutionCheckBox,
+                includeScreenshotCheckBox,
+                includeCurrentStateSummaryCheckBox,
+                includeJobTagCheckBox,
+                includeJobNotesCheckBox,
+                redactFileNamesCheckBox,
+                commentLabel,
+                commentTextBox,
+                nextButton,
+                cancelButton,
+            });
+
+            ConfigureTheme();
+            Selection = lastSelection ?? BugReportSelectionState.CreateDefault();
+            ApplyState(Selection);
+
+            nextButton.Click += OnNextButtonClick;
+            cancelButton.Click += OnCancelButtonClick;
+        }
+
+        /// <summary>
         /// Layout is recomputed on every layout pass, so resizing the form repositions everything
         /// from the current ClientSize.
         /// </summary>
