@@ -48,7 +48,7 @@ internal sealed class BugReportPreviewDialog : Form
         this.ForeColor = TextPrimaryColor;
         this.Font = new Font("Segoe UI", 9.5f, FontStyle.Regular, GraphicsUnit.Point);
 
-        this.introLabel.Text = "This exact JSON will be posted to reports.example.";
+        this.introLabel.Text = $"This exact JSON will be posted to {DiagnosticsClient.ServerAddress.Authority}.";
         this.jsonTextBox.Text = json;
 
         this.Controls.Add(this.introLabel);

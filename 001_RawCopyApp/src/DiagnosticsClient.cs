@@ -11,6 +11,8 @@ namespace RawCopy.App;
 internal static class DiagnosticsClient
 {
     public const string ServerAddressVariable = "RAWCOPY_REPORTS_URL";
+
+    /// <summary>The maker's reports address, the one the bug report preview names.</summary>
     public const string DefaultServerAddress = "https://reports.example/";
 
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
