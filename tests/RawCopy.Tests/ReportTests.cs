@@ -32,7 +32,7 @@ public sealed class ReportTests : IDisposable
     {
         var target = Path.Combine(Path.GetTempPath(), "cases", "customer-disk.imgcv2");
         var snapshot = new BugReportSnapshot(
-            "Copy to " + target + " failed",
+            "Copy to " + target + " failed\nRetrying",
             "/dev/sdb",
             target,
             "1920x1080",
@@ -55,11 +55,11 @@ public sealed class ReportTests : IDisposable
         var json = DiagnosticsPayloadBuilder.BuildBugReport(selection, snapshot);
 
         using var report = JsonDocument.Parse(json);
-        var items = report.RootElement.EnumerateObject().ToDictionary(item => item.Name, item => item.Value.GetString());
+        var items = report.RootElement.EnumerateObject().ToDictionary(item => item.Name, item => item.Value.ToString());
         var redactedTarget = Path.Combine(Path.GetTempPath(), "cases", "[redacted].imgcv2");
         Assert.Equal(new[] { "comment", "sessionLog", "targetPath", "stateSummary", "jobTag" }, items.Keys);
         Assert.Equal("Stops at 40% on [redacted].imgcv2", items["comment"]);
-        Assert.Equal("Copy to " + redactedTarget + " failed", items["sessionLog"]);
+        Assert.Equal(new[] { "Copy to " + redactedTarget + " failed", "Retrying" }, report.RootElement.GetProperty("sessionLog").EnumerateArray().Select(line => line.GetString()));
         Assert.Equal(redactedTarget, items["targetPath"]);
         Assert.Equal("Target: " + redactedTarget, items["stateSummary"]);
         Assert.Equal("CASE-7", items["jobTag"]);
