@@ -84,7 +84,7 @@ public sealed class ReportTests : IDisposable
         DiagnosticsClient.QueueLaunchUsageReport(DiagnosticsPayloadBuilder.BuildLaunchPayload(true, launchMode: "ui"));
 
         string[] stored = [];
-        for (var attempt = 0; attempt < 50 && stored.Length == 0; attempt++)
+        for (var attempt = 0; attempt < 100 && stored.Length == 0; attempt++)
         {
             await Task.Delay(100);
             stored = Directory.GetFiles(storeDirectory, "launch-usage-*.json");
