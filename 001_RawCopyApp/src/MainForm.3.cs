@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
-using RawCopy.App.Splash;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Core.LegacyImgc;
@@ -52,7 +51,7 @@ public sealed partial class MainForm : Form
         browseSourceButton.Click += (_, _) => BrowseForSourceImage();
         browseTargetButton.Click += (_, _) => BrowseForTargetImage();
         viewSourceMetadataButton.Click += async (_, _) => await ViewSourceMetadataAsync();
-        startButton.Click += async (_, _) => await StartCopyAsync();
+        startButton.Click += async (_, _) => await StartSimpleWorklfowAsync();
         exitButton.Click += (_, _) => Close();
         openOutputFolderButton.Click += (_, _) => OpenOutputFolder();
         saveReportButton.Click += (_, _) => SaveCompletionReport();
@@ -88,6 +87,9 @@ public sealed partial class MainForm : Form
         hashSha256CheckBox.CheckedChanged += (_, _) => UpdateSelectionSummary();
         hashSha512CheckBox.CheckedChanged += (_, _) => UpdateSelectionSummary();
         toolTip.SetToolTip(jobContextInfoButton, currentJobContextInfoMessage);
+        // net48 text boxes have no placeholder text, so the hint is shown as their tooltip.
+        toolTip.SetToolTip(sourceImagePath, sourceImagePath.AccessibleDescription);
+        toolTip.SetToolTip(targetImagePath, targetImagePath.AccessibleDescription);
     }
 
     private async Task RefreshDrivesAsync()
@@ -264,7 +266,7 @@ public sealed partial class MainForm : Form
                         throw new OperationCanceledException();
                     }
 
-                    existingTargetMode = ExistingTargetMode.StartNew;
+                    existingTargetMode = ExistingTargetMode.Overwrite;
                     operatorNotes.Add("Operator selected Start New for existing non-resumable imgcv2 target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                 }
                 else if (existingInspection.Header.CurrentState != Imgcv2ContainerState.Completed
@@ -298,7 +300,7 @@ public sealed partial class MainForm : Form
                             throw new OperationCanceledException();
                         }
 
-                        existingTargetMode = ExistingTargetMode.StartNew;
+                        existingTargetMode = ExistingTargetMode.Overwrite;
                         operatorNotes.Add("Operator selected Start New for existing imgcv2 target because the stored hashing selection did not match the current selection.");
                         return CopyPlanFactory.Create(
                             source,
@@ -306,7 +308,7 @@ public sealed partial class MainForm : Form
                             sourceOffsetBytes,
                             targetOffsetBytes,
                             existingTargetMode,
-                            scheduleSourceGeometryTail: false,
+                            allowUnlockedSourceRead: false,
                             operatorNotes: operatorNotes,
                             stagedJobContextChanges: stagedChanges,
                             hashAlgorithms: hashAlgorithms);
@@ -316,8 +318,8 @@ public sealed partial class MainForm : Form
                     var decision = PromptForExistingTargetDecision(
                         title: "Existing imgcv2 Target",
                         prompt: $"The target .imgcv2 already exists and is resumable.\n\nTarget:\n{target.Path}\n\nResume from offset {sourceOffset} bytes, or delete the existing target image and start a new acquisition from byte offset 0?",
-                        primaryButtonText: "Resume",
-                        secondaryButtonText: "Start New");
+                        resumeLabel: "Resume",
+                        overwriteLabel: "Start New");
 
                     if (decision == ExistingTargetDecision.Cancel)
                     {
@@ -326,7 +328,7 @@ public sealed partial class MainForm : Form
 
                     if (decision == ExistingTargetDecision.Resume)
                     {
-                        existingTargetMode = ExistingTargetMode.ResumeImage;
+                        existingTargetMode = ExistingTargetMode.Resume;
                         // Source and target offsets come from one checkpoint. The target offset is
                         // logical, so in a compressed container it need not equal the source
                         // offset.
@@ -336,7 +338,7 @@ public sealed partial class MainForm : Form
                     }
                     else
                     {
-                        existingTargetMode = ExistingTargetMode.StartNew;
+                        existingTargetMode = ExistingTargetMode.Overwrite;
                         operatorNotes.Add("Operator selected Start New for existing imgcv2 target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                     }
                 }
@@ -353,7 +355,7 @@ public sealed partial class MainForm : Form
                     {
                         throw new OperationCanceledException();
                     }
-                    existingTargetMode = ExistingTargetMode.StartNew;
+                    existingTargetMode = ExistingTargetMode.Overwrite;
                     operatorNotes.Add("Operator selected Start New for existing completed imgcv2 target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                 }
             }
@@ -369,7 +371,7 @@ public sealed partial class MainForm : Form
                     // A physical drive can change between runs, and a raw file carries nothing to
                     // prove its prefix came from this drive, so continuing is refused and only
                     // Start New or cancel is offered.
-                    if (source.Kind == EndpointKind.PhysicalDevice)
+                    if (source.Kind == EndpointKind.PhysicalDrive)
                     {
                         var rawUnsupportedChoice = MessageBox.Show(
                             this,
@@ -383,7 +385,7 @@ public sealed partial class MainForm : Form
                             throw new OperationCanceledException();
                         }
 
-                        existingTargetMode = ExistingTargetMode.StartNew;
+                        existingTargetMode = ExistingTargetMode.Overwrite;
                         operatorNotes.Add("Operator selected Start New for existing raw image target because raw-image resume is not permitted for physical-drive sources. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                         return CopyPlanFactory.Create(
                             source,
@@ -391,7 +393,7 @@ public sealed partial class MainForm : Form
                             sourceOffsetBytes,
                             targetOffsetBytes,
                             existingTargetMode,
-                            scheduleSourceGeometryTail: false,
+                            allowUnlockedSourceRead: false,
                             operatorNotes: operatorNotes,
                             stagedJobContextChanges: stagedChanges,
                             hashAlgorithms: hashAlgorithms);
@@ -401,8 +403,8 @@ public sealed partial class MainForm : Form
                     var decision = PromptForExistingTargetDecision(
                         title: "Existing Raw Image",
                         prompt: $"The target raw image already exists.\n\nTarget:\n{target.Path}\n\nContinue from offset {existingLengthText} bytes, or delete the existing target image and start a new acquisition from byte offset 0?",
-                        primaryButtonText: "Continue",
-                        secondaryButtonText: "Start New");
+                        resumeLabel: "Continue",
+                        overwriteLabel: "Start New");
 
                     if (decision == ExistingTargetDecision.Cancel)
                     {
@@ -411,7 +413,7 @@ public sealed partial class MainForm : Form
 
                     if (decision == ExistingTargetDecision.Resume)
                     {
-                        existingTargetMode = ExistingTargetMode.ResumeImage;
+                        existingTargetMode = ExistingTargetMode.Resume;
                         // A raw image holds no checkpoint, so its length is the only progress
                         // record: source and target offsets are both set to it. For example, a
                         // 4,096,000-byte file resumes reading and writing at byte 4,096,000.
@@ -421,7 +423,7 @@ public sealed partial class MainForm : Form
                     }
                     else
                     {
-                        existingTargetMode = ExistingTargetMode.StartNew;
+                        existingTargetMode = ExistingTargetMode.Overwrite;
                         operatorNotes.Add("Operator selected Start New for existing raw image target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                     }
                 }
@@ -438,7 +440,7 @@ public sealed partial class MainForm : Form
                     {
                         throw new OperationCanceledException();
                     }
-                    existingTargetMode = ExistingTargetMode.StartNew;
+                    existingTargetMode = ExistingTargetMode.Overwrite;
                     operatorNotes.Add("Operator selected Start New for existing raw image target. Existing target image will be discarded and acquisition will restart from byte offset 0.");
                 }
             }
@@ -446,7 +448,7 @@ public sealed partial class MainForm : Form
 
         // Applied after the image-file checks: a physical target always starts new at an offset
         // the operator enters, defaulting to 0. A null result means the prompt was dismissed.
-        if (target.Kind == EndpointKind.PhysicalDevice)
+        if (target.Kind == EndpointKind.PhysicalDrive)
         {
             var offset = PromptForOffset("Target Start Offset", "Enter target start offset in bytes:", 0);
             if (offset is null)
@@ -455,7 +457,7 @@ public sealed partial class MainForm : Form
             }
 
             targetOffsetBytes = offset.Value;
-            existingTargetMode = ExistingTargetMode.StartNew;
+            existingTargetMode = ExistingTargetMode.Overwrite;
             operatorNotes.Add($"Operator selected physical target start offset {FormatBytesForUi(targetOffsetBytes)} bytes.");
         }
 
@@ -476,7 +478,7 @@ public sealed partial class MainForm : Form
             sourceOffsetBytes,
             targetOffsetBytes,
             existingTargetMode,
-            scheduleSourceGeometryTail: false,
+            allowUnlockedSourceRead: false,
             operatorNotes: operatorNotes,
             stagedJobContextChanges: stagedChanges,
             hashAlgorithms: hashAlgorithms);
@@ -494,10 +496,10 @@ public sealed partial class MainForm : Form
             // Read-only mode takes no target: a zero-size placeholder with a 512-byte sector size
             // stands in for it.
             return new CopyEndpoint(
-                EndpointKind.ReadOnly,
+                EndpointKind.ReadOnlyTarget,
                 "READ-ONLY",
-                new DeviceIdentity("Read Only", string.Empty, string.Empty, 0, 512, "READ-ONLY"),
-                isCompressedImage: false);
+                new DeviceIdentity("Read Only", string.Empty, string.Empty, 0, 512, "READ-ONLY", 0, false),
+                IsCompressedImage: false);
         }
 
         var usesDrive = isSource ? sourceDriveMode.Checked : targetDriveMode.Checked;
@@ -604,8 +606,8 @@ public sealed partial class MainForm : Form
                 var imgcv2Size = inspection.Header.LogicalImageSizeBytes;
                 // The size is the container's logical image size, not the file length, because the
                 // container file can be smaller or larger than the data it holds.
-                var imgcv2Identity = new DeviceIdentity(Path.GetFileName(normalizedImagePath), string.Empty, string.Empty, imgcv2Size, 512, "IMAGE-IMGCV2");
-                return new CopyEndpoint(EndpointKind.ImageFile, normalizedImagePath, imgcv2Identity, isCompressedImage: true, allowDamagedImageAsSource: allowDamagedImageAsSource);
+                var imgcv2Identity = new DeviceIdentity(Path.GetFileName(normalizedImagePath), string.Empty, string.Empty, imgcv2Size, 512, "IMAGE-IMGCV2", 0, false);
+                return new CopyEndpoint(EndpointKind.ImageFile, normalizedImagePath, imgcv2Identity, IsCompressedImage: true, AllowDamagedImageAsSource: allowDamagedImageAsSource);
             }
 
             if (isImgc)
@@ -638,7 +640,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        var identity = new DeviceIdentity(Path.GetFileName(normalizedImagePath), string.Empty, string.Empty, imageSize, 512, isImgcv2 ? "IMAGE-IMGCV2" : (isImgc ? "IMAGE-IMGC" : "IMAGE-RAW"));
+        var identity = new DeviceIdentity(Path.GetFileName(normalizedImagePath), string.Empty, string.Empty, imageSize, 512, isImgcv2 ? "IMAGE-IMGCV2" : (isImgc ? "IMAGE-IMGC" : "IMAGE-RAW"), 0, false);
         // For image endpoints, isCompressedImage is true only for .imgcv2; a .imgc source is
         // handled as uncompressed.
         return new CopyEndpoint(EndpointKind.ImageFile, normalizedImagePath, identity, isImgcv2);

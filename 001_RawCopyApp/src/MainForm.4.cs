@@ -341,7 +341,7 @@ public sealed partial class MainForm : Form
         exitButton.Enabled = !isBusy;
         pauseButton.Enabled = isBusy;
         // Stop is not offered for an imgcv2 read; only Pause and Cancel apply to that kind of run.
-        stopButton.Enabled = isBusy && currentExecutionPlan?.Kind != TransferKind.Imgcv2Read;
+        stopButton.Enabled = isBusy && currentExecutionPlan?.Kind != TransferKind.ReadOnly;
         cancelButton.Enabled = isBusy;
         cancelButton.Visible = isBusy;
         pauseButton.Visible = isBusy;
@@ -427,7 +427,7 @@ public sealed partial class MainForm : Form
         {
             lines.Add($"Output: {outputPath}");
         }
-        else if (lastCompletedPlan?.Kind == TransferKind.Imgcv2Read)
+        else if (lastCompletedPlan?.Kind == TransferKind.ReadOnly)
         {
             lines.Add("Output: No image written (Read Only)");
         }
@@ -503,7 +503,7 @@ public sealed partial class MainForm : Form
             currentJobTag,
             dialog.ResultingNotes,
             ImportedFromPreStart: false,
-            MarkDamaged: currentJobContextState == Imgcv2ContainerState.Damaged,
+            IsPostCompletionAnnotation: currentJobContextState == Imgcv2ContainerState.Completed,
             StateAtCommit: GetJobContextCommitState());
         try
         {
@@ -556,7 +556,7 @@ public sealed partial class MainForm : Form
             requestedTag,
             currentJobNotes,
             ImportedFromPreStart: false,
-            MarkDamaged: currentJobContextState == Imgcv2ContainerState.Damaged,
+            IsPostCompletionAnnotation: currentJobContextState == Imgcv2ContainerState.Completed,
             StateAtCommit: GetJobContextCommitState());
         try
         {
@@ -591,12 +591,12 @@ public sealed partial class MainForm : Form
             }
 
             await executionController.ApplyJobContextChangeAsync(request);
-            // A request carrying the default enum value as its state is shown as Active after a
+            // A request carrying the default enum value as its state is shown as Writing after a
             // live update, so the UI never shows an unset state during a running copy.
             var stateAfterUpdate = request.StateAtCommit == default(Imgcv2ContainerState)
-                ? Imgcv2ContainerState.Active
+                ? Imgcv2ContainerState.Writing
                 : request.StateAtCommit;
-            SetCurrentJobContextState(targetPath, request.Tag, request.Notes, stateAfterUpdate, tagEditable: true, notesEditable: true, notesAppendOnly: false);
+            SetCurrentJobContextState(targetPath, request.Tag, request.Notes, stateAfterUpdate, supported: true, tagEditable: true, notesAppendOnly: false);
             UpdateJobContextControls();
             return;
         }
@@ -635,11 +635,11 @@ public sealed partial class MainForm : Form
             stagedJobContextChanges.Clear();
         }
 
-        // Staged entries are marked as imported before start and recorded as Active, because the
-        // container will be Active by the time they are written into the new file.
-        stagedJobContextChanges.Add(request with { ImportedFromPreStart = true, StateAtCommit = Imgcv2ContainerState.Active });
+        // Staged entries are marked as imported before start and recorded as Writing, because the
+        // container will be Writing by the time they are written into the new file.
+        stagedJobContextChanges.Add(request with { ImportedFromPreStart = true, StateAtCommit = Imgcv2ContainerState.Writing });
 
-        SetCurrentJobContextState(targetPath, request.Tag, request.Notes, Imgcv2ContainerState.Active, tagEditable: true, notesEditable: true, notesAppendOnly: false);
+        SetCurrentJobContextState(targetPath, request.Tag, request.Notes, Imgcv2ContainerState.Writing, supported: true, tagEditable: true, notesAppendOnly: false);
         currentJobContextInfoMessage = "Job Tag and Notes will be stored inside the TARGET .imgcv2 file when imaging starts. If you only need to add or review notes for an existing .imgcv2, open that file as the TARGET and leave Source empty.";
         UpdateJobContextControls();
     }

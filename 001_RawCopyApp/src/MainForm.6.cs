@@ -146,10 +146,10 @@ public sealed partial class MainForm : Form
                             target.Path,
                             currentJobTag,
                             currentJobNotes,
-                            copyStoppingForResume ? Imgcv2ContainerState.Active : Imgcv2ContainerState.Complete,
-                            resetLoadedState: true,
-                            treatAsPaused: copyStoppingForResume,
-                            updateEvenWithoutContext: !copyStoppingForResume);
+                            copyStoppingForResume ? Imgcv2ContainerState.Writing : Imgcv2ContainerState.Completed,
+                            supported: true,
+                            tagEditable: copyStoppingForResume,
+                            notesAppendOnly: !copyStoppingForResume);
                     }
                     // Only a successful run leaves the loop; a source lock failure loops back, and
                     // any other error falls to the outer handlers.

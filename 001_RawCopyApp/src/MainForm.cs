@@ -1,6 +1,7 @@
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
+using RawCopy.Win32.Imaging;
 
 namespace RawCopy.App
 {
@@ -40,7 +41,7 @@ namespace RawCopy.App
         private readonly RadioButton sourceImageMode = new RadioButton { Text = "Image file", Appearance = Appearance.Button, AutoSize = false };
         private readonly Label sourceFieldLabel = new Label { Text = "Physical drive", AutoSize = true };
         private readonly ComboBox sourceDriveList = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly TextBox sourceImagePath = new TextBox { PlaceholderText = "Select a source image (.imgcv2, .imgc, or any raw image file such as .img, .iso, .bin, .dd)" };
+        private readonly TextBox sourceImagePath = new TextBox { AccessibleDescription = "Select a source image (.imgcv2, .imgc, or any raw image file such as .img, .iso, .bin, .dd)" };
         private readonly Button browseSourceButton = new Button { Text = "Browse" };
         private readonly Button viewSourceMetadataButton = new Button { Text = "View Metadata" };
         private readonly Label sourceSelectionStateLabel = new Label { AutoSize = true };
@@ -53,7 +54,7 @@ namespace RawCopy.App
         private readonly RadioButton targetReadOnlyMode = new RadioButton { Text = "Read Only", Appearance = Appearance.Button, AutoSize = false };
         private readonly Label targetFieldLabel = new Label { Text = "Target image", AutoSize = true };
         private readonly ComboBox targetDriveList = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly TextBox targetImagePath = new TextBox { PlaceholderText = "Choose a target image (.img or .imgcv2)" };
+        private readonly TextBox targetImagePath = new TextBox { AccessibleDescription = "Choose a target image (.img or .imgcv2)" };
         private readonly Button browseTargetButton = new Button { Text = "Browse" };
         private readonly Label targetSelectionStateLabel = new Label { AutoSize = true };
 

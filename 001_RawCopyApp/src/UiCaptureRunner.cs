@@ -5,6 +5,7 @@ using RawCopy.App;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
+using RawCopy.Win32.Imaging;
 
 namespace RawCopy.App;
 
@@ -64,30 +65,30 @@ internal static class UiCaptureRunner
         var startupFactory = new EndpointStreamFactory();
         var startupEngine = new NullCopyEngine();
 
-        using var startupForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var startupForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         startupForm.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.Startup);
         CaptureForm(startupForm, Path.Combine(outputDirectory, "main-startup.png"), issues);
 
-        using var imgcv2Form = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var imgcv2Form = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         imgcv2Form.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.SourceImgcv2Selected);
         CaptureForm(imgcv2Form, Path.Combine(outputDirectory, "main-source-imgcv2.png"), issues);
 
-        using var activeReadOnlyForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var activeReadOnlyForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         activeReadOnlyForm.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.RunActiveReadOnly);
         CaptureForm(activeReadOnlyForm, Path.Combine(outputDirectory, "main-run-active.png"), issues);
 
-        using var activeMinHeightForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var activeMinHeightForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         activeMinHeightForm.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.RunActiveReadOnly);
         // Shrinking to MinimumSize after the scenario is applied audits the tightest layout the
         // user can reach with the run-active controls visible.
         activeMinHeightForm.Size = activeMinHeightForm.MinimumSize;
         CaptureForm(activeMinHeightForm, Path.Combine(outputDirectory, "main-run-active-minheight.png"), issues);
 
-        using var completedForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var completedForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         completedForm.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.RunCompletedImgcv2);
         CaptureForm(completedForm, Path.Combine(outputDirectory, "main-run-completed.png"), issues);
 
-        using var completedMinHeightForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, inspectImageCli: false);
+        using var completedMinHeightForm = new MainForm(startupCatalog, startupEngine, startupFactory, settingsStore, autoRefreshOnLoad: false);
         completedMinHeightForm.ApplyUiCaptureScenario(MainForm.UiCaptureScenario.RunCompletedImgcv2);
         completedMinHeightForm.Size = completedMinHeightForm.MinimumSize;
         CaptureForm(completedMinHeightForm, Path.Combine(outputDirectory, "main-run-completed-minheight.png"), issues);
@@ -156,34 +157,34 @@ internal static class UiCaptureRunner
     private static Imgcv2InspectionResult BuildSampleInspection()
     {
         var header = new Imgcv2ResumableFixedHeader(
-            Flags: Imgcv2HeaderFlags.ProductionWorkflow | Imgcv2HeaderFlags.BackendNegotiationApplied | Imgcv2HeaderFlags.HashesComputed | Imgcv2HeaderFlags.Parity,
-            State: Imgcv2ContainerState.Completed,
-            ContainerBlockSizeBytes: 16 * 1024 * 1024,
-            CompressionAlgorithm: Imgcv2CompressionAlgorithm.Lz4Raw,
-            SectorsPerCompressionBlock: 128,
-            SectorsPerUnverifiedFlushGroup: 128,
-            SectorsPerCheckpoint: 100,
-            UnverifiedBlocksPerFlushGroup: 5,
+            Flags: Imgcv2HeaderFlags.Resumable | Imgcv2HeaderFlags.JobContextSupported | Imgcv2HeaderFlags.HashReady | Imgcv2HeaderFlags.AnnotationAmendmentsSupported,
+            CurrentState: Imgcv2ContainerState.Completed,
+            BlockSizeBytes: 16 * 1024 * 1024,
+            CompressionAlgorithm: Imgcv2CompressionAlgorithm.Lz4,
+            ZeroPrecheckBytes: 128,
+            SampleSizeBytes: 128,
+            SampleCompressedThresholdBytes: 100,
+            CompressionFallbackThresholdPercent: 5,
             LogicalImageSizeBytes: 4026531840L,
-            LogicalSectorSizeBytes: 240,
-            CreatedUtcUnixTimeMilliseconds: DateTimeOffset.Parse("2026-03-09T08:01:40+00:00").ToUnixTimeMilliseconds(),
+            LogicalBlockCount: 240,
+            SessionStartUnixMilliseconds: DateTimeOffset.Parse("2026-03-09T08:01:40+00:00").ToUnixTimeMilliseconds(),
             SessionId: Guid.Parse("1c8ff9c1-3db9-4ec0-95e6-f318e3f30774"),
-            FormatSpecVersion: 208,
-            ProducerImplementationVersion: 1024,
-            RecommendedRandomAccessReaderVersion: 1232,
-            RecommendedMinimumSequentialReaderVersion: 123456,
-            FileSizeAtCreate: 4026531840L,
-            FileSizeAtLastCheckpoint: 4026531840L,
-            SourceStartOffsetBytes: 240,
-            TargetStartOffsetBytes: 4026531840L,
-            PlannedTargetExtentEndOffsetBytes: 4026540032L,
-            MaskedSectorSentinelValue: 512,
-            ExplicitUnreadableSentinelValue: 512,
-            RecoveryEpochHintValue: 0,
-            RecoveryLastSequenceHintValue: 0,
-            ResumeOwnerNonce: Guid.Parse("41dbef58-7d33-4dd4-89b0-e88a18ce9f16"),
-            NextSequenceNumber: 654321L,
-            PreallocationMode: 3
+            HeaderMetadataOffset: 208,
+            HeaderMetadataLength: 1024,
+            FirstAppendRecordOffset: 1232,
+            LatestCheckpointRecordOffset: 123456,
+            LatestCommittedSourceOffsetBytes: 4026531840L,
+            LatestCommittedTargetLogicalOffsetBytes: 4026531840L,
+            LatestCommittedLogicalBlockIndex: 240,
+            LatestCommittedFileAppendOffset: 4026531840L,
+            CompletionFooterTrailerOffset: 4026540032L,
+            SourceLogicalSectorSize: 512,
+            TargetLogicalSectorSize: 512,
+            SourceStartOffsetBytes: 0,
+            TargetStartOffsetBytes: 0,
+            AcquisitionId: Guid.Parse("41dbef58-7d33-4dd4-89b0-e88a18ce9f16"),
+            LatestJobContextRecordOffset: 654321L,
+            LatestJobContextRevision: 3
         )
         {
             FormatMajorVersion = 2,
@@ -203,21 +204,21 @@ internal static class UiCaptureRunner
             4026531840L);
 
         var footer = new Imgcv2CompletionFooterTrailer(
-            StatusCode: Imgcv2ContainerState.Completed,
-            Flags: Imgcv2FooterFlags.HashesComputed | Imgcv2FooterFlags.CheckpointIndexMissingOrInvalid | Imgcv2FooterFlags.Metadata1MissingOrInvalid,
-            CompletedUtcUnixTimeMilliseconds: DateTimeOffset.Parse("2026-03-09T08:04:16+00:00").ToUnixTimeMilliseconds(),
-            CreateMilliseconds: 155648L,
-            ActiveCopyMilliseconds: 150000L,
-            PausedMilliseconds: 12000L,
-            CommittedLogicalBytes: 29360128L,
-            CommittedPhysicalPayloadBytes: 25165824L,
-            RequiredLogicalEofBytes: 4026538000L,
-            AuthoritativeTargetFileSizeAtCompletionBytes: 4096,
-            SourceDataStartOffsetBytes: 240L,
-            TargetDataStartOffsetBytes: 0L,
-            DataSectionStartOffsetBytes: 0L,
-            Md5ByteCount: 18L,
-            Sha256ByteCount: 222L);
+            FinalState: Imgcv2ContainerState.Completed,
+            Flags: Imgcv2FooterFlags.HashSummaryPresent | Imgcv2FooterFlags.FooterMetadataPresent | Imgcv2FooterFlags.LogPresent,
+            SessionStopUnixMilliseconds: DateTimeOffset.Parse("2026-03-09T08:04:16+00:00").ToUnixTimeMilliseconds(),
+            WallClockElapsedMilliseconds: 155648L,
+            ActiveCopyElapsedMilliseconds: 150000L,
+            PausedElapsedMilliseconds: 12000L,
+            AverageBytesPerSecond: 29360128L,
+            EffectiveBytesPerSecond: 25165824L,
+            FooterMetadataOffset: 4026538000L,
+            FooterMetadataLength: 4096,
+            TotalCommittedBlockCount: 240L,
+            ZeroBlockCount: 0L,
+            FillFFBlockCount: 0L,
+            RawBlockCount: 18L,
+            Lz4BlockCount: 222L);
 
         var emptyDetails = Array.Empty<Imgcv2SectionContent>();
         var metadataContents = Array.Empty<Imgcv2SectionContent>();
@@ -231,91 +232,91 @@ internal static class UiCaptureRunner
         });
 
         var sourceInfo = new Imgcv2SourceInfo(
-            SourceKind: "ImageFile",
-            SourcePath: @"C:\Cases\source.img",
-            DisplayPath: @"C:\Cases\source.img",
-            EndpointNameOverride: "source.img",
-            ModelNumber: null,
+            Kind: "ImageFile",
+            Path: @"C:\Cases\source.img",
+            DisplayName: @"C:\Cases\source.img",
+            Model: "source.img",
+            Firmware: null,
             SerialNumber: null,
-            TotalSizeBytes: 4026531840L,
-            LogicalSectorSizeBytes: 512,
-            DisplayNameWithId: "IMAGE-RAW",
-            ReducedReadOnlyRetryBytes: null,
-            ReducedReadOnlyIsByteLimited: false,
-            ReducedReadOnlyUnits: null,
-            SourceProbeLogicalAddressSpaceBytes: 4026531840L);
+            SizeBytes: 4026531840L,
+            SectorSize: 512,
+            BusType: "IMAGE-RAW",
+            MaximumTransferBytes: null,
+            Removable: false,
+            AssociatedVolumes: null,
+            StoredFileSizeBytes: 4026531840L);
 
         var targetInfo = new Imgcv2SourceInfo(
-            SourceKind: "ImageFile",
-            SourcePath: @"C:\Cases\compressed.imgcv2",
-            DisplayPath: @"C:\Cases\compressed.imgcv2",
-            EndpointNameOverride: "compressed.imgcv2",
-            ModelNumber: null,
+            Kind: "ImageFile",
+            Path: @"C:\Cases\compressed.imgcv2",
+            DisplayName: @"C:\Cases\compressed.imgcv2",
+            Model: "compressed.imgcv2",
+            Firmware: null,
             SerialNumber: null,
-            TotalSizeBytes: 111000000L,
-            LogicalSectorSizeBytes: 512,
-            DisplayNameWithId: "IMAGE-IMGCV2",
-            ReducedReadOnlyRetryBytes: null,
-            ReducedReadOnlyIsByteLimited: false,
-            ReducedReadOnlyUnits: null,
-            SourceProbeLogicalAddressSpaceBytes: 111000000L);
+            SizeBytes: 111000000L,
+            SectorSize: 512,
+            BusType: "IMAGE-IMGCV2",
+            MaximumTransferBytes: null,
+            Removable: false,
+            AssociatedVolumes: null,
+            StoredFileSizeBytes: 111000000L);
 
         var session = new Imgcv2SessionSummary(
-            SessionId: header.SessionId,
-            CreatedAtUtc: DateTimeOffset.Parse("2026-03-09T08:01:40+00:00"),
-            CompletedAtUtc: DateTimeOffset.Parse("2026-03-09T08:04:16+00:00"),
-            WallClockElapsedMilliseconds: footer.WallClockElapsedMilliseconds,
-            ActiveCopyElapsedMilliseconds: footer.ActiveCopyElapsedMilliseconds,
-            PausedElapsedMilliseconds: footer.PausedElapsedMilliseconds,
+            SessionGuid: header.SessionId,
+            StartedUtc: DateTimeOffset.Parse("2026-03-09T08:01:40+00:00"),
+            StoppedUtc: DateTimeOffset.Parse("2026-03-09T08:04:16+00:00"),
+            WallClockElapsedMs: footer.WallClockElapsedMilliseconds,
+            ActiveCopyElapsedMs: footer.ActiveCopyElapsedMilliseconds,
+            PausedElapsedMs: footer.PausedElapsedMilliseconds,
             AverageBytesPerSecond: (double)footer.AverageBytesPerSecond,
             EffectiveBytesPerSecond: (double)footer.EffectiveBytesPerSecond,
-            FinalStateText: footer.FinalState.ToString(),
-            SourceDataStartOffsetBytes: header.SourceStartOffsetBytes,
-            TargetDataStartOffsetBytes: header.TargetStartOffsetBytes);
+            FinalStatus: footer.FinalState.ToString(),
+            SourceStartOffsetBytes: header.SourceStartOffsetBytes,
+            TargetStartOffsetBytes: header.TargetStartOffsetBytes);
 
         var statistics = new Imgcv2Statistics(
             LogicalImageSizeBytes: header.LogicalImageSizeBytes,
-            LogicalBlocks: header.LogicalBlockCount,
-            ZeroFill: footer.ZeroBlockCount,
-            FillFF: footer.FillFFBlockCount,
-            Raw: footer.RawBlockCount,
-            Lz4: footer.Lz4BlockCount,
-            CompressedDataBytes: 111000000L,
-            CommittedPhysicalBytes: 4026531840L,
-            CompressionRatioPercentage: 36.2d);
+            LogicalBlockCount: header.LogicalBlockCount,
+            ZeroBlockCount: footer.ZeroBlockCount,
+            FillFFBlockCount: footer.FillFFBlockCount,
+            RawBlockCount: footer.RawBlockCount,
+            Lz4BlockCount: footer.Lz4BlockCount,
+            StoredPayloadBytes: 111000000L,
+            RawPayloadBytes: 4026531840L,
+            CompressionRatio: 36.2d);
 
         // The record offset comes from the header, so the job-context entry points at the same
         // record the header names.
         var latestJobContext = new Imgcv2JobContextEntry(
             RecordOffset: header.LatestJobContextRecordOffset,
-            UpdateIndex: 3,
-            UpdateTimeUtc: DateTimeOffset.Parse("2026-03-09T08:05:12+00:00"),
-            ChangeFlags: Imgcv2JobContextChangeFlags.JobNotesEditedOrAppended,
+            RevisionNumber: 3,
+            TimestampUtc: DateTimeOffset.Parse("2026-03-09T08:05:12+00:00"),
+            ChangeFlags: Imgcv2JobContextChangeFlags.NotesChanged,
             ContainerState: Imgcv2ContainerState.Completed,
-            LogicalBytesAtUpdate: 4026531840L,
-            TargetDataExtentBytesAtUpdate: 4026531840L,
-            CaseId: "CASE-2026-0142",
-            CaseReference: "CASE-2026-0142",
-            JobNotes: "Initial acquisition completed.\r\n\r\nTransferred to reviewer queue.\r\nRequested follow-up verification on workstation B.",
-            ElapsedMilliseconds: 600000L);
+            SourceOffsetBytes: 4026531840L,
+            TargetLogicalOffsetBytes: 4026531840L,
+            CurrentTag: "CASE-2026-0142",
+            PreviousTag: "CASE-2026-0142",
+            CurrentNotes: "Initial acquisition completed.\r\n\r\nTransferred to reviewer queue.\r\nRequested follow-up verification on workstation B.",
+            PreviousJobContextRecordOffset: 600000L);
 
         return new Imgcv2InspectionResult(
             Header: header,
-            Checkpoint: checkpoint,
+            LatestCheckpoint: checkpoint,
             Footer: footer,
-            Journal: emptyDetails,
-            Metadata: metadataContents,
+            HeaderSections: emptyDetails,
+            FooterSections: metadataContents,
             LogText: logText,
             SourceInfo: sourceInfo,
-            OriginalSourceInfo: targetInfo,
-            CreationSourceInfo: targetInfo,
-            FileCreationWriter: null,
+            IntendedTargetInfo: targetInfo,
+            FinalTargetInfo: targetInfo,
+            WriterInfo: null,
             SessionSummary: session,
             Statistics: statistics,
             LatestJobContext: latestJobContext,
             HashPolicy: new Imgcv2HashPolicyMetadata(true, "MD5, SHA-256", "Optional", "Committed logical acquisition bytes", true),
             HashSummary: new Imgcv2HashSummaryMetadata(4026531840L, 0L, "0123456789abcdef0123456789abcdef", null, "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef", null),
-            Compatibility: new Imgcv2CompatibilityInfo(2, 2, "2.2", Imgcv2RequiredDecodeFeatures.None, Imgcv2OptionalWorkflowFeatures.StrictEndOfFileCommit | Imgcv2OptionalWorkflowFeatures.FilesystemOperation | Imgcv2OptionalWorkflowFeatures.StrictVerify),
+            CompatibilityInfo: new Imgcv2CompatibilityInfo(2, 2, "2.2", Imgcv2RequiredDecodeFeatures.None, Imgcv2OptionalWorkflowFeatures.JobContext | Imgcv2OptionalWorkflowFeatures.CompletedAnnotations | Imgcv2OptionalWorkflowFeatures.Hashing),
             Capabilities: new Imgcv2FormatCapabilities("2.2", "2.2", true, false, true, true, true, true, true, true, null));
     }
 
