@@ -54,6 +54,7 @@ public sealed class JobNotesDialog : Form
         StyleButton(saveButton, accent: true);
         StyleButton(cancelButton, accent: false);
         CancelButton = cancelButton;
+        ActiveControl = notesBox;
 
         BuildUi();
     }
