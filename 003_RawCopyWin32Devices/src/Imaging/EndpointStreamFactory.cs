@@ -133,9 +133,9 @@ public class EndpointStreamFactory : IEndpointStreamFactory
         private readonly EndpointStreamFactory factory;
         private readonly CopyPlan plan;
         private readonly long totalBytes;
+        private readonly DriveVolumeLocks driveLocks;
         private readonly List<CopyLogEntry> pendingLog = new();
         private CopyExecutionController? controller;
-        private readonly DriveVolumeLocks driveLocks;
         private Stream? file;
         private Imgcv2WriteStream? writer;
 
@@ -178,6 +178,7 @@ public class EndpointStreamFactory : IEndpointStreamFactory
             writer = plan.ExistingTargetMode == ExistingTargetMode.Resume
                 ? await Imgcv2WriteStream.ResumeAsync(file, plan, cancellationToken).ConfigureAwait(false)
                 : await Imgcv2WriteStream.CreateAsync(file, plan, totalBytes, cancellationToken).ConfigureAwait(false);
+            await driveLocks.RecordSessionEventsAsync(writer, cancellationToken).ConfigureAwait(false);
             foreach (string note in plan.OperatorNotes ?? Array.Empty<string>())
             {
                 writer.AddLogEntry(new CopyLogEntry(DateTimeOffset.UtcNow, "Operator note: " + note));
