@@ -54,7 +54,8 @@ public sealed class JobNotesDialog : Form
         StyleButton(saveButton, accent: true);
         StyleButton(cancelButton, accent: false);
         CancelButton = cancelButton;
-        ActiveControl = notesBox;
+        // The read-only notes take no tab stop, so the box being written in gets the focus.
+        existingNotesBox.TabStop = false;
 
         BuildUi();
     }
