@@ -261,6 +261,9 @@ public sealed class MainFormTests : IDisposable
             SetPaths(form, source, target);
             Click(form, "startButton");
             Pump(() => F<CopyExecutionController?>(form, "executionController") is not null);
+            // Once the container is open (its writer takes live job context), the cancel finds
+            // it to finalize.
+            Pump(() => F<CopyExecutionController?>(form, "executionController")?.SupportsLiveJobContext == true);
             Click(form, "pauseButton");
             Click(form, "cancelButton");
             Pump(() => Status(form) == "Copy cancelled.", form);
