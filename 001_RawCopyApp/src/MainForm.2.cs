@@ -76,7 +76,7 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// The summary text wraps within the panel width less Px(20) of inner margin, matching
-    /// selectionSummaryLabel's Px(10) left and right inset. It is at least Px(44) tall. The Px(14)
+    /// selectionSummaryLabel's Px(10) left and right inset. It is at least Px(44) tall. The Px(16)
     /// extra leaves room for the label's vertical inset.
     /// </summary>
     private int MeasureRunSummaryHeight(int cardWidth, int pad)
@@ -86,7 +86,7 @@ public sealed partial class MainForm : Form
         // With int.MaxValue as the height limit, only the width bounds the measured text, so every
         // wrapped line is counted.
         var size = TextRenderer.MeasureText(selectionSummaryLabel.Text, selectionSummaryLabel.Font, new Size(textWidth, int.MaxValue), flags);
-        return Math.Max(Px(44), size.Height + Px(14));
+        return Math.Max(Px(44), size.Height + Px(16));
     }
 
     /// <summary>
