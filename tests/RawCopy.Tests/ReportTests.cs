@@ -105,7 +105,7 @@ public sealed class ReportTests : IDisposable
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
 
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RawCopy.ReportServer.exe");
+        var exe = Path.Combine(Path.GetDirectoryName(typeof(ReportTests).Assembly.Location)!, "RawCopy.ReportServer.exe");
         var arguments = $"{port} \"{storeDirectory}\"";
         var onMono = Type.GetType("Mono.Runtime") is not null;
         server = Process.Start(new ProcessStartInfo(onMono ? "mono" : exe, onMono ? $"\"{exe}\" {arguments}" : arguments)
