@@ -919,11 +919,20 @@ Utilities
             }
 
             // Any non-blank --hash text must name at least one algorithm that CopyHashingSession
-            // recognises. Text that names none is an error, not a silent "no hashing".
-            if (!string.IsNullOrWhiteSpace(HashAlgorithmsText) &&
-                CopyHashingSession.ParseAlgorithms(HashAlgorithmsText) == CopyHashAlgorithm.None)
+            // recognises. Text that names none is an error, not a silent "no hashing"; a name it
+            // does not know makes it throw, and that is reported the same way.
+            try
             {
-                error = "At least one valid hash algorithm must be specified when using --hash.";
+                if (!string.IsNullOrWhiteSpace(HashAlgorithmsText) &&
+                    CopyHashingSession.ParseAlgorithms(HashAlgorithmsText) == CopyHashAlgorithm.None)
+                {
+                    error = "At least one valid hash algorithm must be specified when using --hash.";
+                    return false;
+                }
+            }
+            catch (InvalidOperationException ex)
+            {
+                error = ex.Message;
                 return false;
             }
 

@@ -204,6 +204,7 @@ public sealed class CliTests : IDisposable
     [InlineData("--make-test-image t.img --size 0", "requires an output path and --size")]
     [InlineData("--inject-4k-failures 4K", "Fault injection requires --source")]
     [InlineData("--hash ,", "At least one valid hash algorithm")]
+    [InlineData("--hash crc32", "Unsupported hash algorithm 'crc32'")]
     [InlineData("--run --source a.img --target b.img --inject-read-failures 1x", "Invalid offset value '1x'")]
     [InlineData("--bogus", "Unknown argument '--bogus'")]
     public void ParseErrorsAreReported(string commandLine, string expected)
