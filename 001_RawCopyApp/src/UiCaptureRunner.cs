@@ -336,9 +336,22 @@ internal static class UiCaptureRunner
         AuditControlTree(Path.GetFileName(outputPath), form, issues);
 
         // The bitmap uses the full window size, so the saved image includes the title bar and
-        // borders as DrawToBitmap renders them.
-        using var bitmap = new Bitmap(form.Width, form.Height);
-        form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+        // borders as DrawToBitmap renders them. Mono's DrawToBitmap paints little of a form, so
+        // off Windows the shown form's client area (Mono draws no frame without a window manager)
+        // is copied from the screen instead.
+        var size = OperatingSystem.IsWindows() ? form.Size : form.ClientSize;
+        using var bitmap = new Bitmap(size.Width, size.Height);
+        if (OperatingSystem.IsWindows())
+        {
+            form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+        }
+        else
+        {
+            form.Refresh();
+            using var graphics = Graphics.FromImage(bitmap);
+            graphics.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, size);
+        }
+
         bitmap.Save(outputPath, ImageFormat.Png);
         // Closing a form opened with Show also disposes it. The caller's using block therefore
         // disposes an already-closed form.
@@ -346,16 +359,16 @@ internal static class UiCaptureRunner
     }
 
     /// <summary>
-    /// The form is placed 50 px right of the primary working area (x = 1970 with the 1920x1080
-    /// fallback). It still renders for DrawToBitmap but stays off the visible desktop. It is also
-    /// kept off the taskbar.
+    /// On Windows the form is placed 50 px right of the primary working area (x = 1970 with the
+    /// 1920x1080 fallback). It still renders for DrawToBitmap but stays off the visible desktop;
+    /// elsewhere it is copied from the screen, so it is placed on it. It is also kept off the taskbar.
     /// </summary>
     private static void PrepareFormForCapture(Form form)
     {
         form.StartPosition = FormStartPosition.Manual;
         // The fallback rectangle applies only when no primary screen is reported.
         var workingArea = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1920, 1080);
-        form.Location = new Point(workingArea.Right + 50, workingArea.Top + 50);
+        form.Location = OperatingSystem.IsWindows() ? new Point(workingArea.Right + 50, workingArea.Top + 50) : workingArea.Location;
         form.ShowInTaskbar = false;
     }
 

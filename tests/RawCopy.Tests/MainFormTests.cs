@@ -286,6 +286,9 @@ public sealed class MainFormTests : IDisposable
         Assert.Contains("main-run-completed.png", pngs);
         Assert.Contains("dialog-notes-append.png", pngs);
         Assert.Contains("dialog-metadata-log.png", pngs);
+        // The scenes are drawn, not blank: the header's title shows on the background.
+        using var startup = new Bitmap(Path.Combine(output, "main-startup.png"));
+        Assert.Contains(Enumerable.Range(0, 400 * 80), i => startup.GetPixel(i % 400, i / 400) != startup.GetPixel(0, 0));
     }
 
     private static int UiCaptureRunnerRun(string output, AppSettingsStore settings)
