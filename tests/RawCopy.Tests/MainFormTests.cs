@@ -213,7 +213,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void PauseResumeThenStopLeavesAResumableImgcv2AndTagEditsLive()
+    public void PauseResumeStopAndLaterResumeKeepTheLatestJobTag()
     {
         var source = RandomFile("source.img", 32 * 1024 * 1024);
         var target = P("stopped.imgcv2");
@@ -221,6 +221,8 @@ public sealed class MainFormTests : IDisposable
         {
             using var form = NewWindow();
             SetPaths(form, source, target);
+            F<TextBox>(form, "jobTagTextBox").Text = "BEFORE";
+            Click(form, "jobTagSaveButton");
             Click(form, "startButton");
             Pump(() => F<CopyExecutionController?>(form, "executionController") is not null);
             Click(form, "pauseButton");
@@ -240,12 +242,24 @@ public sealed class MainFormTests : IDisposable
             Click(form, "stopButton");
             Pump(() => Status(form) == "Copy stopped for resume later.", form);
             Assert.False(F<bool>(form, "sessionFrozenAfterCompletion"));
+            var inspection = Imgcv2MetadataReader.ReadAsync(target).GetAwaiter().GetResult();
+            Assert.Equal(Imgcv2ContainerState.StoppedResumable, inspection.Header.CurrentState);
+            Assert.True(inspection.Capabilities.CanResume);
+            Assert.Equal("LIVE", inspection.LatestJobContext?.CurrentTag);
+
+            // Started again, the copy is resumed at the existing-target prompt.
+            using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+            answer.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(open => open != form)
+                .SelectMany(open => open.Controls.OfType<Button>()).FirstOrDefault(button => button.Text == "Resume")?.PerformClick();
+            answer.Start();
+            Click(form, "startButton");
+            Pump(() => Status(form) == Complete, form);
         });
 
-        var inspection = Imgcv2MetadataReader.ReadAsync(target).GetAwaiter().GetResult();
-        Assert.Equal(Imgcv2ContainerState.StoppedResumable, inspection.Header.CurrentState);
-        Assert.True(inspection.Capabilities.CanResume);
-        Assert.Equal("LIVE", inspection.LatestJobContext?.CurrentTag);
+        // The tag set before the start is not written again over the one set during the copy.
+        var completed = Imgcv2MetadataReader.ReadAsync(target).GetAwaiter().GetResult();
+        Assert.Equal(Imgcv2ContainerState.Completed, completed.Header.CurrentState);
+        Assert.Equal("LIVE", completed.LatestJobContext?.CurrentTag);
     }
 
     [Fact]
