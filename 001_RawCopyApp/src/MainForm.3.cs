@@ -463,9 +463,10 @@ public sealed partial class MainForm : Form
 
         // Staged job-context edits go only into a compressed image target whose normalized path
         // equals the path they were staged for; any other target gets null, so edits meant for one
-        // image never land in another.
+        // image never land in another. A resumed target already holds them, and edits made since.
         if (target.Kind == EndpointKind.ImageFile
             && target.IsCompressedImage
+            && existingTargetMode != ExistingTargetMode.Resume
             && string.Equals(NormalizePath(target.Path), NormalizePath(stagedJobContextTargetPath), StringComparison.OrdinalIgnoreCase)
             && stagedJobContextChanges.Count > 0)
         {

@@ -213,13 +213,6 @@ public sealed partial class MainForm : Form
             pauseButton.Text = "Pause";
             currentCopy?.Dispose();
             currentCopy = null;
-            // Once the target exists it holds the staged edits, so a later resume does not write
-            // them again over edits made since.
-            if (File.Exists(stagedJobContextTargetPath))
-            {
-                stagedJobContextChanges.Clear();
-            }
-
             ToggleBusyState(false);
             await RefreshJobContextStateAsync();
         }
