@@ -698,9 +698,9 @@ Utilities
         long multiplier = 1;
 
         // A single trailing letter is a binary unit: "4K" is 4096 and "2G" is 2147483648. Any
-        // other letter fails, so "2KB", "10B" and "1k5" are rejected. A bare "K" leaves an empty
-        // string, which the parse below rejects.
-        if (char.IsLetter(normalized[^1]))
+        // other letter fails, so "2KB", "10B" and "1k5" are rejected. A bare "K", or only
+        // separators, leaves an empty string, which the parse below rejects.
+        if (normalized.Length > 0 && char.IsLetter(normalized[^1]))
         {
             var unit = char.ToUpperInvariant(normalized[^1]);
             normalized = normalized[..^1];

@@ -64,9 +64,9 @@ public sealed partial class MainForm : Form
         }
 
         // Hash options and action buttons are measured with the same gaps LayoutRunCard uses, so
-        // the row counts agree.
+        // the row counts agree. The Px(16) status label sits Px(2) below the title row.
         var hashLayout = MeasureWrappedControls(cardWidth - padding * 2, Px(10), Px(6), GetRunHashControls());
-        var top = cardHeaderTop + titleHeight + Px(6) + hashLayout.TotalHeight + Px(6);
+        var top = cardHeaderTop + titleHeight + Px(2) + Px(16) + Px(6) + hashLayout.TotalHeight + Px(6);
         var summaryHeight = MeasureRunSummaryHeight(cardWidth, padding);
         var logHeight = Px(120);
         var bottomGap = Px(16);

@@ -281,7 +281,8 @@ public sealed partial class MainForm : Form
 
                     // The hashing sessions carry on from the stored state, so a different
                     // algorithm set cannot extend the existing digests. The plan returns at once
-                    // with StartNew and zero offsets, skipping the resume prompt.
+                    // with StartNew and zero offsets, skipping the resume prompt, and takes the
+                    // edits staged for this image as any new acquisition does.
                     var storedHashAlgorithms = ParseHashAlgorithms(existingInspection.HashPolicy);
                     if (storedHashAlgorithms != hashAlgorithms)
                     {
@@ -310,7 +311,7 @@ public sealed partial class MainForm : Form
                             existingTargetMode,
                             allowUnlockedSourceRead: false,
                             operatorNotes: operatorNotes,
-                            stagedJobContextChanges: stagedChanges,
+                            stagedJobContextChanges: string.Equals(NormalizePath(target.Path), NormalizePath(stagedJobContextTargetPath), StringComparison.OrdinalIgnoreCase) && stagedJobContextChanges.Count > 0 ? stagedJobContextChanges.ToList() : null,
                             hashAlgorithms: hashAlgorithms);
                     }
 

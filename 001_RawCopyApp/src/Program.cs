@@ -14,7 +14,7 @@ internal static class Program
         // and no options object exists.
         if (!CliCommandLine.TryParse(args, out var options, out var errorMessage))
         {
-            ShowHelpOrError(errorMessage ?? "Invalid command line.", showHelp: true, cliRequested: true, nonInteractive: args.Any(arg => string.Equals(arg, "--non-interactive", StringComparison.OrdinalIgnoreCase)));
+            ShowHelpOrError(errorMessage ?? "Invalid command line.", showHelp: false, cliRequested: true, nonInteractive: args.Any(arg => string.Equals(arg, "--non-interactive", StringComparison.OrdinalIgnoreCase)));
             Environment.ExitCode = 1;
             return;
         }

@@ -273,6 +273,15 @@ public sealed class TestMenuForm : Form
             // the buttons directly.
             await currentTask.ConfigureAwait(true);
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled or full benchmark has already logged where it stopped.
+        }
+        catch (Exception exception)
+        {
+            AppendLog($"Test operation failed: {exception.Message}");
+            UpdateProgress(0, "Failed");
+        }
         finally
         {
             // The token source is disposed and cleared before the buttons are refreshed, so
@@ -376,11 +385,13 @@ public sealed class TestMenuForm : Form
         ulong compressibleRandomState = 0;
         FillCompressibleSectorChunk(compressibleTemplate, ref compressibleSectorNumber, ref compressibleRandomState);
 
-        await RunBenchmarkCaseAsync(folder, "zero", zeroTemplate, cancellationToken).ConfigureAwait(false);
+        // Each case but the last resumes on the UI thread, because the next case sets the path
+        // text box directly.
+        await RunBenchmarkCaseAsync(folder, "zero", zeroTemplate, cancellationToken).ConfigureAwait(true);
         // Cancellation is checked between cases so a request arriving after one case completes
         // does not create another output file.
         cancellationToken.ThrowIfCancellationRequested();
-        await RunBenchmarkCaseAsync(folder, "random", randomTemplate, cancellationToken).ConfigureAwait(false);
+        await RunBenchmarkCaseAsync(folder, "random", randomTemplate, cancellationToken).ConfigureAwait(true);
         cancellationToken.ThrowIfCancellationRequested();
         await RunBenchmarkCaseAsync(folder, "compressible-sectortext", compressibleTemplate, cancellationToken).ConfigureAwait(false);
         AppendLog("imgcv2 benchmark set completed.");

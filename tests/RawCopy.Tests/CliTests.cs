@@ -67,9 +67,11 @@ public sealed class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task ResearchSetCheckComparesEachImgcWithItsRawImage()
+    public async Task ResearchSetIsMadeAndItsCheckComparesEachImgcWithItsRawImage()
     {
-        // (The research set itself is five fixed 32 MiB images, too large for a quick test.)
+        Assert.Equal(0, await Run("--make-imgc-research-set", P("set"), "--seed", "1"));
+        Assert.Contains(Sha256(P("set/imgc-research-mixed-64KiB-32MiB.img")), File.ReadAllText(P("set/imgc-research-manifest.txt")));
+
         byte[] container = LegacyImgcTests.Container(LegacyImgcTests.Record("omg!", LegacyImgcTests.ZeroPayload(100_000)), LegacyImgcTests.Record("lol!", LegacyImgcTests.AbcdTwiceBlock));
         File.WriteAllBytes(P("good.imgc"), container);
         File.WriteAllBytes(P("good.img"), new byte[100_000].Concat("ABCDABCD"u8.ToArray()).ToArray());

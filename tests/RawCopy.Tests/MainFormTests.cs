@@ -305,6 +305,36 @@ public sealed class MainFormTests : IDisposable
         Assert.Contains(Enumerable.Range(0, 400 * 80), i => startup.GetPixel(i % 400, i / 400) != startup.GetPixel(0, 0));
     }
 
+    [Fact]
+    public void TestMenuBenchmarkGoesOnPastItsFirstCaseAndEndsCleanlyWhenCancelled()
+    {
+        var settings = new AppSettingsStore();
+        settings.SetLastTargetDirectory(directory);
+        OnUi(() =>
+        {
+            // Mono checks cross-thread control access only when asked to, as Windows does under a debugger.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            using var menu = new TestMenuForm(settings);
+            menu.Show();
+            T M<T>(string name) => (T)typeof(TestMenuForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(menu)!;
+            try
+            {
+                // What the benchmark button's click handler awaits: an error it ends with escapes the handler.
+                var run = (Task)typeof(TestMenuForm).GetMethod("StartBenchmarkAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(menu, null)!;
+                Pump(() => M<TextBox>("logTextBox").Text.Contains("Starting imgcv2 benchmark: random") || run.IsCompleted, seconds: 120);
+                M<Button>("cancelButton").PerformClick();
+                Pump(() => run.IsCompleted);
+                Assert.Equal(TaskStatus.RanToCompletion, run.Status);
+                Assert.Contains("Benchmark 'random' cancelled", M<TextBox>("logTextBox").Text);
+                Assert.True(M<Button>("benchmarkButton").Enabled);
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
+        });
+    }
+
     private static int UiCaptureRunnerRun(string output, AppSettingsStore settings)
     {
         Assert.True(CliCommandLine.TryParse(new[] { "--capture-ui", output }, out var options, out var error), error);
