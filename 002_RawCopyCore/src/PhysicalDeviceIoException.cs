@@ -25,8 +25,9 @@ public sealed class PhysicalDeviceIoException : IOException
         AbsoluteOffsetBytes = absoluteOffsetBytes;
         SectorSize = sectorSize;
         HResult = innerException.HResult;
-        // The low 16 bits of the HRESULT carry the Win32 code. Example: 0x80070037 gives 55.
-        Win32Code = innerException.HResult & 0xFFFF;
+        // The low 16 bits of a Win32 HRESULT (facility 7) carry the Win32 code. Example:
+        // 0x80070037 gives 55. Any other HRESULT has no Win32 code (0).
+        Win32Code = (innerException.HResult & unchecked((int)0xFFFF0000)) == unchecked((int)0x80070000) ? innerException.HResult & 0xFFFF : 0;
         // Codes 2 and 55 are treated as the device disappearing mid-copy rather than as a media
         // error.
         IsDeviceRemovedLike = Win32Code is 2 or 55;
@@ -126,7 +127,7 @@ public sealed class PhysicalDeviceIoException : IOException
         string endpointPath,
         IOException innerException)
     {
-        int win32Code = innerException.HResult & 0xFFFF;
+        int win32Code = (innerException.HResult & unchecked((int)0xFFFF0000)) == unchecked((int)0x80070000) ? innerException.HResult & 0xFFFF : 0;
         return win32Code > 0
             ? $"Physical {FormatOperation(operation)} failed on {endpointPath}. Win32 {win32Code}."
             : $"Physical {FormatOperation(operation)} failed on {endpointPath}.";

@@ -152,6 +152,38 @@ public sealed class Imgcv2Tests : IDisposable
         Assert.Contains("  State: Completed", summary);
         Assert.Contains("  Job Tag: CASE-2", summary);
         Assert.Equal(data, await ReadLogicalAsync(path));
+
+        // On a full disk the annotation fails part way, and the image is left as it was.
+        byte[] before = File.ReadAllBytes(path);
+        using var fullDisk = new FullDiskStream(before);
+        MethodInfo apply = typeof(Imgcv2JobContextEditor).GetMethod("ApplyChangeAsync", BindingFlags.Static | BindingFlags.NonPublic)!;
+        JobContextChangeRequest change = new(DateTimeOffset.UtcNow, "CASE-3", null, IsPostCompletionAnnotation: true, StateAtCommit: Imgcv2ContainerState.Completed);
+        await Assert.ThrowsAsync<IOException>(() => (Task)apply.Invoke(null, new object[] { fullDisk, inspection, change, CancellationToken.None })!);
+        Assert.Equal(before, fullDisk.ToArray());
+    }
+
+    /// <summary>
+    /// A file on a full disk: a write past its original length fails.
+    /// </summary>
+    private sealed class FullDiskStream : MemoryStream
+    {
+        private readonly long capacity;
+
+        public FullDiskStream(byte[] bytes)
+        {
+            base.Write(bytes, 0, bytes.Length);
+            capacity = bytes.Length;
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (Position + count > capacity)
+            {
+                throw new IOException("There is not enough space on the disk.");
+            }
+
+            base.Write(buffer, offset, count);
+        }
     }
 
     [Fact]

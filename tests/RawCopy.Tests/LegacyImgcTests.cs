@@ -91,6 +91,11 @@ public sealed class LegacyImgcTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => LegacyImgcDecoder.DecodeFileAsync(Write(Container(Record("lol!", badMarker))), Path.Combine(directory, "bad.img")));
         Assert.Contains("Unsupported legacy SynLZO match marker 0x01", error.Message);
 
+        // The body ends after 4 of the 8 declared bytes.
+        byte[] shortBody = { 0x08, 0x00, 0x15, (byte)'A', (byte)'B', (byte)'C', (byte)'D' };
+        error = await Assert.ThrowsAsync<InvalidDataException>(() => LegacyImgcDecoder.DecodeFileAsync(Write(Container(Record("lol!", shortBody))), Path.Combine(directory, "short.img")));
+        Assert.Contains("decompressed to 4 bytes instead of the declared 8", error.Message);
+
         string notImgc = Write(new byte[100]);
         await Assert.ThrowsAsync<InvalidDataException>(() => LegacyImgcDecoder.DecodeFileAsync(notImgc, Path.Combine(directory, "never.img")));
         Assert.False(File.Exists(Path.Combine(directory, "never.img")));

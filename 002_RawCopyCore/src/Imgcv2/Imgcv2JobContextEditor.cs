@@ -54,12 +54,29 @@ public static class Imgcv2JobContextEditor
                 throw new InvalidOperationException(BuildUnsupportedEditMessage(inspection.Capabilities));
             }
 
-            return await AppendCompletedAnnotationAsync(
-                stream,
-                inspection,
-                latest,
-                request,
-                cancellationToken).ConfigureAwait(false);
+            // The annotation cuts the old footer off before it writes the new one. The cut bytes are
+            // kept and written back if it fails part way, so the completed image stays readable.
+            long footerStart = inspection.Footer?.FooterMetadataOffset ?? stream.Length;
+            using MemoryStream oldFooter = new MemoryStream();
+            stream.Seek(footerStart, SeekOrigin.Begin);
+            await stream.CopyToAsync(oldFooter, 81920, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                return await AppendCompletedAnnotationAsync(
+                    stream,
+                    inspection,
+                    latest,
+                    request,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                stream.SetLength(footerStart);
+                stream.Seek(footerStart, SeekOrigin.Begin);
+                oldFooter.WriteTo(stream);
+                stream.Flush();
+                throw;
+            }
         }
 
         if (!inspection.Capabilities.CanEditJobContext)
@@ -260,7 +277,7 @@ public static class Imgcv2JobContextEditor
             cancellationToken).ConfigureAwait(false);
 
         // Truncating first means that if the new footer is shorter, no tail of the old footer is
-        // left behind.
+        // left behind. ApplyChangeAsync writes the old footer back if anything below fails.
         stream.SetLength(baseAppendOffset);
         stream.Seek(baseAppendOffset, SeekOrigin.Begin);
 
@@ -455,12 +472,11 @@ public static class Imgcv2JobContextEditor
             }
         }
 
-        // With no tag change and nothing added, the current notes are returned trimmed. Callers
-        // compare this result to the untrimmed notes, so trailing whitespace alone still counts as
-        // a change.
+        // With no tag change and nothing added, the current notes are returned as stored, so the
+        // caller's comparison finds no change.
         if (parts.Count == 0)
         {
-            return normalizedCurrentNotes;
+            return currentNotes ?? string.Empty;
         }
 
         string appendedBlock = string.Join(Environment.NewLine, parts);

@@ -64,9 +64,8 @@ public static class LegacySynLzoDecoder
     }
 
     /// <summary>
-    /// Returns the declared length rather than the position reached. The public overload compares
-    /// that value with the array size, so it only catches a header that disagrees with the buffer.
-    /// It does not catch output that stopped early.
+    /// Returns the output position reached. The public overload compares it with the declared
+    /// length, so output that stopped early is caught.
     /// </summary>
     private static int Decompress(ReadOnlySpan<byte> input, byte[] output, Action<string>? trace)
     {
@@ -94,11 +93,10 @@ public static class LegacySynLzoDecoder
         int outEnd = length;
         int ipEnd = input.Length;
         trace?.Invoke($"length={length} inputBytes={input.Length} startInPos={inPos}");
-        // A header with no body yields the declared length. The uninitialized buffer is left
-        // unwritten in that case.
+        // A header with no body yields no bytes.
         if (inPos >= ipEnd)
         {
-            return length;
+            return outPos;
         }
 
         int token = input[inPos];
@@ -114,18 +112,18 @@ public static class LegacySynLzoDecoder
             CopyLiteral(input, ref inPos, output, ref outPos, token);
             if (inPos >= ipEnd)
             {
-                return length;
+                return outPos;
             }
 
             token = ReadByte(input, ref inPos, "next match marker");
             if (inPos >= ipEnd)
             {
-                return length;
+                return outPos;
             }
 
             if (!ProcessMatchLoop(input, ref inPos, output, ref outPos, ref token, outEnd, ipEnd, trace))
             {
-                return length;
+                return outPos;
             }
         }
 
@@ -173,7 +171,7 @@ public static class LegacySynLzoDecoder
             }
         }
 
-        return length;
+        return outPos;
     }
 
     private static bool ProcessMatchLoop(
