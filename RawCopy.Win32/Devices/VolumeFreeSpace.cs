@@ -29,8 +29,7 @@ public static class VolumeFreeSpace
                 throw new IOException($"Target volume '{root}' is not ready.");
             }
 
-            var message = new Win32Exception(error).Message;
-            throw new Win32Exception(error, $"Unable to query free space for target volume '{root}'. Win32 {error}: {message}");
+            throw new Win32Exception(error, $"Unable to query free space for target volume '{root}'. Win32 {error}: {new Win32Exception(error).Message}");
         }
 
         // The free count comes back unsigned, so anything above long.MaxValue is clamped rather
