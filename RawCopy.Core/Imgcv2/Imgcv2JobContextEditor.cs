@@ -200,7 +200,7 @@ public static class Imgcv2JobContextEditor
         Imgcv2CheckpointRecord checkpointRecord = latestCheckpoint with
         {
             TimestampUnixMilliseconds = request.TimestampUtc.ToUnixTimeMilliseconds(),
-            NextAppendFileOffsetBytes = checkpointOffset + 32 + 96,
+            NextAppendFileOffsetBytes = checkpointOffset + Imgcv2Constants.CommonRecordHeaderSize + Imgcv2Constants.CheckpointRecordPayloadSize,
             ContainerState = header.CurrentState
         };
 
@@ -633,7 +633,7 @@ public static class Imgcv2JobContextEditor
         byte[] notesBytes = Imgcv2Constants.TextEncoding.GetBytes(record.CurrentNotes ?? string.Empty);
         // The size is the 32-byte common header, an 80-byte fixed body, and the three encoded
         // strings. For example, tags of 3 and 0 bytes and 10 bytes of notes give 125.
-        int totalRecordSize = 32 + 80 + currentTagBytes.Length + previousTagBytes.Length + notesBytes.Length;
+        int totalRecordSize = Imgcv2Constants.CommonRecordHeaderSize + Imgcv2Constants.JobContextRecordPrefixSize + currentTagBytes.Length + previousTagBytes.Length + notesBytes.Length;
 
         await Imgcv2Serializer.WriteCommonRecordHeaderAsync(
             stream,
@@ -641,7 +641,7 @@ public static class Imgcv2JobContextEditor
                 Imgcv2RecordType.JobContext,
                 1,
                 0,
-                32,
+                Imgcv2Constants.CommonRecordHeaderSize,
                 totalRecordSize,
                 sequence),
             cancellationToken).ConfigureAwait(false);
@@ -662,8 +662,8 @@ public static class Imgcv2JobContextEditor
                 Imgcv2RecordType.LogChunk,
                 1,
                 0,
-                32,
-                32 + bytes.Length,
+                Imgcv2Constants.CommonRecordHeaderSize,
+                Imgcv2Constants.CommonRecordHeaderSize + bytes.Length,
                 sequence),
             cancellationToken).ConfigureAwait(false);
 
@@ -682,8 +682,8 @@ public static class Imgcv2JobContextEditor
                 Imgcv2RecordType.Checkpoint,
                 1,
                 0,
-                32,
-                32 + 96,
+                Imgcv2Constants.CommonRecordHeaderSize,
+                Imgcv2Constants.CommonRecordHeaderSize + Imgcv2Constants.CheckpointRecordPayloadSize,
                 sequence),
             cancellationToken).ConfigureAwait(false);
 
@@ -702,8 +702,8 @@ public static class Imgcv2JobContextEditor
                 Imgcv2RecordType.SessionEvent,
                 1,
                 0,
-                32,
-                32 + 72,
+                Imgcv2Constants.CommonRecordHeaderSize,
+                Imgcv2Constants.CommonRecordHeaderSize + Imgcv2Constants.SessionEventRecordPayloadSize,
                 sequence),
             cancellationToken).ConfigureAwait(false);
 
