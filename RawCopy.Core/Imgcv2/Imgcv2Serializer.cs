@@ -14,8 +14,8 @@ public static class Imgcv2Serializer
         Imgcv2Constants.HeaderMagic.Span.CopyTo(buffer.AsSpan(0, 8));
         // The plain fixed header always carries version 2.0, which is the only version its reader
         // accepts.
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), 2);
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), Imgcv2Constants.FormatMajorVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), Imgcv2Constants.FormatMinorVersion);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), (uint)Imgcv2Constants.FixedHeaderSize);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(16, 4), (uint)header.Flags);
         // Checked conversion throws on a negative block size; validation has already rejected
@@ -52,7 +52,7 @@ public static class Imgcv2Serializer
         ValidateMagic(buffer.AsSpan(0, 8), Imgcv2Constants.HeaderMagic.Span, "imgcv2 header");
         var major = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(8, 2));
         var minor = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(10, 2));
-        if (major != 2 || minor != 0)
+        if (major != Imgcv2Constants.FormatMajorVersion || minor != Imgcv2Constants.FormatMinorVersion)
         {
             throw new InvalidDataException($"Unsupported imgcv2 version {major}.{minor}.");
         }
@@ -229,8 +229,8 @@ public static class Imgcv2Serializer
     {
         var buffer = new byte[Imgcv2Constants.FooterTrailerSize];
         Imgcv2Constants.FooterMagic.Span.CopyTo(buffer.AsSpan(0, 8));
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), 2);
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), Imgcv2Constants.FormatMajorVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), Imgcv2Constants.FormatMinorVersion);
         // The size field is checked on read, so changing the trailer layout also requires changing
         // this constant.
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), Imgcv2Constants.FooterTrailerSize);
@@ -309,12 +309,12 @@ public static class Imgcv2Serializer
         ValidateResumableFixedHeader(header);
         // A zero major version is written as 2, so a header built without explicit versions gets a
         // readable major version.
-        var formatMajor = header.FormatMajorVersion == 0 ? (ushort)2 : header.FormatMajorVersion;
+        var formatMajor = header.FormatMajorVersion == 0 ? Imgcv2Constants.ResumableFormatMajorVersion : header.FormatMajorVersion;
         // Minor defaults to 2 only when both major and minor are zero; an explicit major with
         // minor 0 keeps minor 0. For example, unset versions write 2.2, while major 4 with minor 0
         // writes 4.0.
         var formatMinor = header.FormatMinorVersion == 0 && header.FormatMajorVersion == 0
-            ? (ushort)2
+            ? Imgcv2Constants.ResumableFormatMinorVersion
             : header.FormatMinorVersion;
         var buffer = new byte[Imgcv2Constants.ResumableFixedHeaderSize];
         Imgcv2Constants.HeaderMagic.Span.CopyTo(buffer.AsSpan(0, 8));
@@ -363,7 +363,7 @@ public static class Imgcv2Serializer
         var minor = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(10, 2));
         // Both major 2 and major 4 are accepted here and the minor is not checked, unlike the
         // plain fixed header, which requires exactly 2.0.
-        if (major != 2 && major != 4)
+        if (major != Imgcv2Constants.ResumableFormatMajorVersion && major != Imgcv2Constants.LegacyDraftFormatMajorVersion)
         {
             throw new InvalidDataException($"Unsupported imgcv2 major version {major}.{minor}.");
         }
@@ -652,9 +652,9 @@ public static class Imgcv2Serializer
     {
         var buffer = new byte[Imgcv2Constants.CompletionFooterTrailerSize];
         Imgcv2Constants.CompletionFooterMagic.Span.CopyTo(buffer.AsSpan(0, 8));
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), 2);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), Imgcv2Constants.ResumableFormatMajorVersion);
         // The completion footer is stamped 2.2, while the plain footer is stamped 2.0.
-        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), 2);
+        BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), Imgcv2Constants.ResumableFormatMinorVersion);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), Imgcv2Constants.CompletionFooterTrailerSize);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(16, 4), (uint)trailer.FinalState);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(20, 4), (uint)trailer.Flags);
