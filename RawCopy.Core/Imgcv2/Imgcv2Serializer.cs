@@ -16,7 +16,7 @@ public static class Imgcv2Serializer
         // accepts.
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), Imgcv2Constants.FormatMajorVersion);
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), Imgcv2Constants.FormatMinorVersion);
-        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), (uint)Imgcv2Constants.FixedHeaderSize);
+        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), Imgcv2Constants.FixedHeaderSize);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(16, 4), (uint)header.Flags);
         // Checked conversion throws on a negative block size; validation has already rejected
         // values of zero or less.
@@ -320,7 +320,7 @@ public static class Imgcv2Serializer
         Imgcv2Constants.HeaderMagic.Span.CopyTo(buffer.AsSpan(0, 8));
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(8, 2), formatMajor);
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10, 2), formatMinor);
-        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), (uint)Imgcv2Constants.ResumableFixedHeaderSize);
+        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12, 4), Imgcv2Constants.ResumableFixedHeaderSize);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(16, 4), (uint)header.Flags);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(20, 4), (uint)header.CurrentState);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(24, 4), checked((uint)header.BlockSizeBytes));
