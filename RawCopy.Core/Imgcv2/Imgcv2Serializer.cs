@@ -63,7 +63,7 @@ public static class Imgcv2Serializer
             throw new InvalidDataException($"Unexpected imgcv2 fixed header size {headerSize}.");
         }
 
-        var header = new Imgcv2FixedHeader(
+        return new Imgcv2FixedHeader(
             (Imgcv2HeaderFlags)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(16, 4)),
             checked((int)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(20, 4))),
             (Imgcv2CompressionAlgorithm)BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(24, 4)),
@@ -81,8 +81,6 @@ public static class Imgcv2Serializer
             BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(100, 8)),
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(108, 4)),
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(112, 4)));
-
-        return header;
     }
 
     public static async Task<long> WriteMetadataContainerAsync(Stream stream, Imgcv2MetadataContainer container, CancellationToken cancellationToken = default)
@@ -213,7 +211,7 @@ public static class Imgcv2Serializer
         await FillBufferAsync(stream, buffer, cancellationToken).ConfigureAwait(false);
         ValidateMagic(buffer.AsSpan(0, 4), Imgcv2Constants.BlockRecordMagic.Span, "imgcv2 block record");
 
-        var header = new Imgcv2BlockRecordHeader(
+        return new Imgcv2BlockRecordHeader(
             (Imgcv2BlockEncodingType)buffer[4],
             (Imgcv2CompressionAlgorithm)buffer[5],
             (Imgcv2BlockRecordFlags)BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(6, 2)),
@@ -221,8 +219,6 @@ public static class Imgcv2Serializer
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(12, 4)),
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(16, 4)),
             BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(20, 4)));
-
-        return header;
     }
 
     public static async Task WriteFooterTrailerAsync(Stream stream, Imgcv2FooterTrailer trailer, CancellationToken cancellationToken = default)
