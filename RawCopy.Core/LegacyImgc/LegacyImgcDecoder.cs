@@ -61,10 +61,10 @@ public static class LegacyImgcDecoder
         {
             switch (record.Signature)
             {
-                case "omg!":
+                case LegacyImgcConstants.ZeroSignature:
                     await WriteZeroRecordAsync(output, zeroBuffer, input, record, cancellationToken).ConfigureAwait(false);
                     break;
-                case "lol!":
+                case LegacyImgcConstants.CompressedSignature:
                     byte[] decoded = await DecodeCompressedRecordAsync(input, record, cancellationToken).ConfigureAwait(false);
                     // The whole decoded record is held in memory before writing. Its size is
                     // bounded by the declared logical length, which has already been checked.
@@ -81,7 +81,7 @@ public static class LegacyImgcDecoder
         LegacyImgcRecordInfo record,
         CancellationToken cancellationToken = default)
     {
-        if (!string.Equals(record.Signature, "lol!", StringComparison.Ordinal))
+        if (!string.Equals(record.Signature, LegacyImgcConstants.CompressedSignature, StringComparison.Ordinal))
         {
             throw new InvalidOperationException($"Record #{record.Index} is not a compressed legacy imgc block.");
         }
