@@ -345,7 +345,7 @@ public static class Imgcv2JobContextEditor
 
         // The new log text is added after the log text already stored, so the footer's log section
         // holds the full history.
-        string existingLogText = string.IsNullOrWhiteSpace(inspection.LogText)
+        string fullLogText = string.IsNullOrWhiteSpace(inspection.LogText)
             ? logText
             : inspection.LogText + logText;
 
@@ -353,7 +353,7 @@ public static class Imgcv2JobContextEditor
         Imgcv2MetadataContainer footerMetadata = BuildAnnotationFooterMetadata(
             inspection,
             jobContext,
-            existingLogText,
+            fullLogText,
             jobContextOffset);
         long completionMetadataSize = await Imgcv2Serializer.WriteMetadataContainerAsync(
             stream,
@@ -575,15 +575,15 @@ public static class Imgcv2JobContextEditor
         List<string> parts = new List<string>();
         // The timestamp is formatted from the value as given, with no conversion to local time.
         // Three spaces then separate it from the message.
-        string localTimestamp = $"{timestampUtc:yyyy-MM-dd HH:mm:ss zzz}   ";
+        string timestampPrefix = $"{timestampUtc:yyyy-MM-dd HH:mm:ss zzz}   ";
         if (!string.Equals(previousTag, nextTag, StringComparison.Ordinal))
         {
-            parts.Add(localTimestamp + $"Job Tag changed: '{previousTag}' -> '{nextTag}'.");
+            parts.Add(timestampPrefix + $"Job Tag changed: '{previousTag}' -> '{nextTag}'.");
         }
 
         if (!string.Equals(previousNotes, nextNotes, StringComparison.Ordinal))
         {
-            parts.Add(localTimestamp + "Notes updated.");
+            parts.Add(timestampPrefix + "Notes updated.");
         }
 
         // Returns an empty string when nothing changed, so callers skip writing a log chunk.
