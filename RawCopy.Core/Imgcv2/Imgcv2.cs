@@ -71,7 +71,7 @@ public static class Imgcv2Compatibility
         string formatLabel = $"{info.FormatMajorVersion}.{info.FormatMinorVersion}";
         // An image counts as supported only if it is major version 2 and needs no decode features
         // beyond the three listed. Any unknown required bit makes the image unusable.
-        bool supportedMajorVersion = (info.RequiredDecodeFeatures & ~SupportedRequiredDecodeFeatures) == Imgcv2RequiredDecodeFeatures.None &&
+        bool isSupported = (info.RequiredDecodeFeatures & ~SupportedRequiredDecodeFeatures) == Imgcv2RequiredDecodeFeatures.None &&
             info.FormatMajorVersion == Imgcv2Constants.ResumableFormatMajorVersion;
         bool hasJobContext = (info.OptionalWorkflowFeatures & Imgcv2OptionalWorkflowFeatures.JobContext) != 0;
         bool hasAnnotations = (info.OptionalWorkflowFeatures & Imgcv2OptionalWorkflowFeatures.CompletedAnnotations) != 0;
@@ -83,7 +83,7 @@ public static class Imgcv2Compatibility
         string? warning = null;
         // The warnings are checked in priority order, so an unsupported image never gets an older
         // or newer version message. The current minor version gets no warning.
-        if (!supportedMajorVersion)
+        if (!isSupported)
         {
             warning = "This imgcv2 image requires unsupported decode features and cannot be used safely by this version of the tool.";
         }
@@ -104,11 +104,11 @@ public static class Imgcv2Compatibility
             info.ProfileName,
             isCurrentVersion,
             isOlderBasicVersion,
-            supportedMajorVersion,
+            isSupported,
             true,
-            supportedMajorVersion && isCurrentVersion,
-            supportedMajorVersion && isCurrentVersion && hasJobContext && header.CurrentState != Imgcv2ContainerState.Completed,
-            supportedMajorVersion && isCurrentVersion && hasAnnotations && header.CurrentState == Imgcv2ContainerState.Completed,
+            isSupported && isCurrentVersion,
+            isSupported && isCurrentVersion && hasJobContext && header.CurrentState != Imgcv2ContainerState.Completed,
+            isSupported && isCurrentVersion && hasAnnotations && header.CurrentState == Imgcv2ContainerState.Completed,
             hasJobContext,
             warning);
     }
