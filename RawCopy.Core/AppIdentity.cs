@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace RawCopy.Core;
 
 public static class AppIdentity
@@ -14,8 +16,8 @@ public static class AppIdentity
     {
         var asm = typeof(AppIdentity).Assembly;
 
-        var informationalVersion = System.Reflection.CustomAttributeExtensions
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(asm)
+        var informationalVersion = asm
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
 
         // The informational version wins over the assembly version, so any suffix it carries also
