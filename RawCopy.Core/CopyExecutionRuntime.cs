@@ -45,7 +45,7 @@ public interface IEndpointStreamFactory
 
     /// <summary>
     /// Re-reads the already-copied target bytes for optional hashing. Must close source and target
-    /// image streams (flushed) before returning so we never hash the same CreateStreams pair
+    /// image streams (flushed) before returning so we never hash the same stream pair
     /// concurrently with pipeline I/O.
     /// </summary>
     Task<Stream> OpenHashReplayAsync(CopyPlan plan, CancellationToken cancellationToken);

@@ -29,7 +29,7 @@ public static class Imgcv2Serializer
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(36, 8), header.LogicalImageSizeBytes);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(44, 8), header.LogicalBlockCount);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(52, 8), header.SessionStartUnixMilliseconds);
-        // TryWriteBytes writes the session identifier's 16 bytes in the runtime's Guid byte order,
+        // ToByteArray gives the session identifier's 16 bytes in the runtime's Guid byte order,
         // and the reader rebuilds it with the matching Guid constructor.
         header.SessionId.ToByteArray().CopyTo(buffer, 60);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(76, 8), header.HeaderMetadataOffset);
