@@ -59,8 +59,7 @@ public static class LegacySynLzoDecoder
             throw new InvalidDataException("Legacy SynLZO block is too short to contain the extended length header.");
         }
 
-        int extended = length16 & 0x7fff;
-        return extended | (BinaryPrimitives.ReadUInt16LittleEndian(input[2..]) << 15);
+        return (length16 & 0x7fff) | (BinaryPrimitives.ReadUInt16LittleEndian(input[2..]) << 15);
     }
 
     /// <summary>
