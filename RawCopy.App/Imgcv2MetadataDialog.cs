@@ -13,7 +13,7 @@ namespace RawCopy.App;
 /// </summary>
 public sealed class Imgcv2MetadataDialog : Form
 {
-    public enum CaptureTab
+    public enum Tab
     {
         Summary,
         Job,
@@ -61,7 +61,7 @@ public sealed class Imgcv2MetadataDialog : Form
     private readonly Button saveLatestJobButton = new() { Text = "Save Latest...", AutoSize = true };
     private readonly Button saveAllJobChangesButton = new() { Text = "Save All Changes...", AutoSize = true };
 
-    public Imgcv2MetadataDialog(string path, Imgcv2InspectionResult inspection, AppSettingsStore settingsStore, CaptureTab initialTab = CaptureTab.Summary)
+    public Imgcv2MetadataDialog(string path, Imgcv2InspectionResult inspection, AppSettingsStore settingsStore, Tab initialTab = Tab.Summary)
     {
         this.path = path;
         this.inspection = inspection;
@@ -113,7 +113,7 @@ public sealed class Imgcv2MetadataDialog : Form
         BuildUi(initialTab);
     }
 
-    private void BuildUi(CaptureTab initialTab)
+    private void BuildUi(Tab initialTab)
     {
         var root = new TableLayoutPanel
         {
@@ -192,12 +192,12 @@ public sealed class Imgcv2MetadataDialog : Form
         root.Controls.Add(contentHost, 0, 1);
         Controls.Add(root);
 
-        // The discard arm also catches any CaptureTab value outside the three named ones, so an
+        // The discard arm also catches any Tab value outside the three named ones, so an
         // out-of-range value opens the summary.
         var tab = initialTab switch
         {
-            CaptureTab.Job => jobView,
-            CaptureTab.Log => logView,
+            Tab.Job => jobView,
+            Tab.Log => logView,
             _ => summaryView
         };
         SelectTab(tab);

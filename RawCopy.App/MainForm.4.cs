@@ -465,7 +465,7 @@ public sealed partial class MainForm : Form
             // The wait cursor is cleared before the modal dialog opens, and also on error, so it
             // does not stay on.
             UseWaitCursor = false;
-            using var dialog = new Imgcv2MetadataDialog(imagePath, inspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Summary);
+            using var dialog = new Imgcv2MetadataDialog(imagePath, inspection, settingsStore, Imgcv2MetadataDialog.Tab.Summary);
             dialog.ShowDialog(this);
         }
         catch (Exception ex)

@@ -134,17 +134,17 @@ internal static class UiCaptureRunner
             CaptureForm(notesDialog, Path.Combine(outputDirectory, "dialog-notes-append-minsize.png"), issues);
         }
 
-        using (var metadataSummaryDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Summary))
+        using (var metadataSummaryDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Summary))
         {
             CaptureForm(metadataSummaryDialog, Path.Combine(outputDirectory, "dialog-metadata-summary.png"), issues);
         }
 
-        using (var metadataJobDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Job))
+        using (var metadataJobDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Job))
         {
             CaptureForm(metadataJobDialog, Path.Combine(outputDirectory, "dialog-metadata-job.png"), issues);
         }
 
-        using (var metadataLogDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Log))
+        using (var metadataLogDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Log))
         {
             CaptureForm(metadataLogDialog, Path.Combine(outputDirectory, "dialog-metadata-log.png"), issues);
         }
