@@ -388,7 +388,7 @@ internal static class CliRunner
             // Fields missing from the container fall back to the file name, a 512-byte sector and
             // a 1 MiB transfer size, while the size always comes from the header's logical image
             // size.
-            DeviceIdentity copyIdentitySourceIdentity = new(
+            DeviceIdentity sourceIdentity = new(
                 sourceInfo?.Model ?? Path.GetFileName(sourcePath),
                 sourceInfo?.Firmware ?? string.Empty,
                 sourceInfo?.SerialNumber ?? string.Empty,
@@ -401,7 +401,7 @@ internal static class CliRunner
             return new CopyEndpoint(
                 EndpointKind.ImageFile,
                 sourcePath,
-                copyIdentitySourceIdentity,
+                sourceIdentity,
                 true,
                 sourceInfo?.AssociatedVolumes,
                 null,
