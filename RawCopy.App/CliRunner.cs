@@ -51,20 +51,20 @@ internal static class CliRunner
                 CliCommandKind.Inspect => await RunInspectAsync(options).ConfigureAwait(false),
                 CliCommandKind.Annotate => await RunAnnotateAsync(options).ConfigureAwait(false),
                 CliCommandKind.CaptureUi => await UiCaptureRunner.RunAsync(options, settingsStore).ConfigureAwait(false),
-                _ => 0
+                _ => (int)CliExitCode.Success
             };
         }
         catch (OperationCanceledException)
         {
             WriteError("Operation cancelled.");
-            return 2;
+            return (int)CliExitCode.ValidationError;
         }
         catch (Exception ex)
         {
             WriteError(ex.Message);
             // A copy that throws exits with 3, like a failed copy, while errors in the other
             // commands and in licence handling give 2.
-            return options.Command == CliCommandKind.Run ? 3 : 2;
+            return (int)(options.Command == CliCommandKind.Run ? CliExitCode.CopyFailed : CliExitCode.ValidationError);
         }
     }
 
@@ -249,9 +249,9 @@ internal static class CliRunner
         // RunAsync also returns 3 for a failed copy and 2 for other commands.
         return completion.Status switch
         {
-            CopyCompletionStatus.Completed => 0,
-            CopyCompletionStatus.Stopped => 4,
-            _ => 3
+            CopyCompletionStatus.Completed => (int)CliExitCode.Success,
+            CopyCompletionStatus.Stopped => (int)CliExitCode.StoppedResumable,
+            _ => (int)CliExitCode.CopyFailed
         };
     }
 
@@ -259,7 +259,7 @@ internal static class CliRunner
     {
         await TestImageGenerator.CreateAsync(options.TestImagePath, options.TestImageSizeBytes!.Value, options.TestImageLayout, options.TestImageSeed, CancellationToken.None).ConfigureAwait(false);
         WriteInfo($"Created test image '{options.TestImagePath}' ({options.TestImageSizeBytes!.Value:N0} bytes, layout {options.TestImageLayout}, seed {options.TestImageSeed}).");
-        return 0;
+        return (int)CliExitCode.Success;
     }
 
     private static async Task<int> RunMakeImgcResearchSetAsync(CliCommandLine options)
@@ -270,7 +270,7 @@ internal static class CliRunner
             WriteInfo($"{Path.GetFileName(artifact.Path)}  {artifact.SizeBytes:N0} bytes  SHA-256 {artifact.Sha256}");
 
         WriteInfo("Manifest: " + Path.Combine(Path.GetFullPath(options.ImgcResearchSetDirectory), "imgc-research-manifest.txt"));
-        return 0;
+        return (int)CliExitCode.Success;
     }
 
     private static async Task<int> RunVerifyImgcResearchSetAsync(CliCommandLine options)
@@ -286,7 +286,7 @@ internal static class CliRunner
 
         // Any failed artifact makes the whole verification exit with 2, after every result has
         // been printed.
-        return results.All(result => result.Success) ? 0 : 2;
+        return (int)(results.All(result => result.Success) ? CliExitCode.Success : CliExitCode.ValidationError);
     }
 
     private static async Task<int> RunInspectAsync(CliCommandLine options)
@@ -316,7 +316,7 @@ internal static class CliRunner
             WriteAllText(options.DumpJobHistoryPath!, Imgcv2TextReportBuilder.BuildAllJobChangesText(options.InspectPath!, history));
         }
 
-        return 0;
+        return (int)CliExitCode.Success;
     }
 
     private static async Task<int> RunAnnotateAsync(CliCommandLine options)
@@ -346,7 +346,7 @@ internal static class CliRunner
         else
             WriteInfo($"Updated Job Tag / Notes revision {updated.RevisionNumber} in '{options.AnnotatePath}'.");
 
-        return 0;
+        return (int)CliExitCode.Success;
     }
 
     private static async Task<CopyEndpoint> ResolveSourceEndpointAsync(CliCommandLine options)
