@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text;
-using RawCopy.App;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
