@@ -476,8 +476,7 @@ public sealed class TestMenuForm : Form
         catch (IOException exception) when (IsDiskFull(exception))
         {
             stopwatch.Stop();
-            string message = $"{profileName}: stopped because the destination filled after {FormatMegabytes(bytesWritten)}.";
-            AppendLog(message);
+            AppendLog($"{profileName}: stopped because the destination filled after {FormatMegabytes(bytesWritten)}.");
             UpdateProgress(bytesWritten, $"Destination full during {profileName}");
             // A full destination is rethrown as a cancellation, so the benchmark set stops the
             // same way it does when the user cancels. The IOException is kept as the inner
@@ -679,15 +678,12 @@ public sealed class TestMenuForm : Form
 
         string timestamp = DateTimeOffset.Now
             .ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.CurrentCulture);
-        string decorated = $"{timestamp}   {line}{Environment.NewLine}";
-
-        logTextBox.AppendText(decorated);
+        logTextBox.AppendText($"{timestamp}   {line}{Environment.NewLine}");
     }
 
     private static string FormatMegabytes(long bytes)
     {
-        double megabytes = bytes / 1048576.0;
-        return string.Format(CultureInfo.CurrentCulture, "{0:N1} MB", megabytes);
+        return string.Format(CultureInfo.CurrentCulture, "{0:N1} MB", bytes / 1048576.0);
     }
 
     private static bool IsDiskFull(IOException exception)

@@ -219,8 +219,6 @@ internal static class UiCaptureRunner
             RawBlockCount: 18L,
             Lz4BlockCount: 222L);
 
-        var emptyDetails = Array.Empty<Imgcv2SectionContent>();
-        var metadataContents = Array.Empty<Imgcv2SectionContent>();
         var logText = string.Join(Environment.NewLine, new[]
         {
             "2026-03-09 08:01:40 +00:00   " + AppIdentity.ProductBannerText,
@@ -303,8 +301,8 @@ internal static class UiCaptureRunner
             Header: header,
             LatestCheckpoint: checkpoint,
             Footer: footer,
-            HeaderSections: emptyDetails,
-            FooterSections: metadataContents,
+            HeaderSections: Array.Empty<Imgcv2SectionContent>(),
+            FooterSections: Array.Empty<Imgcv2SectionContent>(),
             LogText: logText,
             SourceInfo: sourceInfo,
             IntendedTargetInfo: targetInfo,
