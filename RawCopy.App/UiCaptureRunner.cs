@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text;
-using RawCopy.App;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
@@ -134,17 +133,17 @@ internal static class UiCaptureRunner
             CaptureForm(notesDialog, Path.Combine(outputDirectory, "dialog-notes-append-minsize.png"), issues);
         }
 
-        using (var metadataSummaryDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Summary))
+        using (var metadataSummaryDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Summary))
         {
             CaptureForm(metadataSummaryDialog, Path.Combine(outputDirectory, "dialog-metadata-summary.png"), issues);
         }
 
-        using (var metadataJobDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Job))
+        using (var metadataJobDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Job))
         {
             CaptureForm(metadataJobDialog, Path.Combine(outputDirectory, "dialog-metadata-job.png"), issues);
         }
 
-        using (var metadataLogDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.CaptureTab.Log))
+        using (var metadataLogDialog = new Imgcv2MetadataDialog(@"C:\Cases\compressed.imgcv2", sampleInspection, settingsStore, Imgcv2MetadataDialog.Tab.Log))
         {
             CaptureForm(metadataLogDialog, Path.Combine(outputDirectory, "dialog-metadata-log.png"), issues);
         }
@@ -220,8 +219,6 @@ internal static class UiCaptureRunner
             RawBlockCount: 18L,
             Lz4BlockCount: 222L);
 
-        var emptyDetails = Array.Empty<Imgcv2SectionContent>();
-        var metadataContents = Array.Empty<Imgcv2SectionContent>();
         var logText = string.Join(Environment.NewLine, new[]
         {
             "2026-03-09 08:01:40 +00:00   " + AppIdentity.ProductBannerText,
@@ -304,8 +301,8 @@ internal static class UiCaptureRunner
             Header: header,
             LatestCheckpoint: checkpoint,
             Footer: footer,
-            HeaderSections: emptyDetails,
-            FooterSections: metadataContents,
+            HeaderSections: Array.Empty<Imgcv2SectionContent>(),
+            FooterSections: Array.Empty<Imgcv2SectionContent>(),
             LogText: logText,
             SourceInfo: sourceInfo,
             IntendedTargetInfo: targetInfo,
