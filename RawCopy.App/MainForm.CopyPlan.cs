@@ -51,7 +51,7 @@ public sealed partial class MainForm : Form
         browseSourceButton.Click += (_, _) => BrowseForSourceImage();
         browseTargetButton.Click += (_, _) => BrowseForTargetImage();
         viewSourceMetadataButton.Click += async (_, _) => await ViewSourceMetadataAsync();
-        startButton.Click += async (_, _) => await StartSimpleWorklfowAsync();
+        startButton.Click += async (_, _) => await StartSimpleWorkflowAsync();
         exitButton.Click += (_, _) => Close();
         openOutputFolderButton.Click += (_, _) => OpenOutputFolder();
         saveReportButton.Click += (_, _) => SaveCompletionReport();

@@ -35,7 +35,7 @@ public sealed partial class MainForm : Form
     /// A failed source lock is offered once per run: after the user accepts, later attempts read
     /// the source unlocked and the same exception no longer matches the retry filter.
     /// </summary>
-    private async Task StartSimpleWorklfowAsync()
+    private async Task StartSimpleWorkflowAsync()
     {
         var sourceLockAlreadyFailed = false;
         try
