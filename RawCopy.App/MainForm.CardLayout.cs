@@ -30,17 +30,17 @@ public sealed partial class MainForm : Form
 
         // Expanded content starts with the mode radio row. The field row below it exists only for
         // drive or image mode.
-        var selectionBottom = padding + cardHeaderHeight + Px(6) + targetDriveMode.Height + Px(6);
+        var fieldTop = padding + cardHeaderHeight + Px(6) + targetDriveMode.Height + Px(6);
         // Read-only mode shows no drive list or image path, so the Px(30) field row and its gap
         // are left out. LayoutTargetCard's last branch likewise puts the state label right at
         // fieldTop.
         if (targetReadOnlyMode.Checked)
         {
-            return selectionBottom + selectionHeight + padding;
+            return fieldTop + selectionHeight + padding;
         }
 
         // Drive or image mode: adds the Px(30) field row and its Px(6) gap before the state label.
-        return selectionBottom + Px(30) + Px(6) + selectionHeight + padding;
+        return fieldTop + Px(30) + Px(6) + selectionHeight + padding;
     }
 
     /// <summary>
@@ -52,8 +52,8 @@ public sealed partial class MainForm : Form
     {
         var padding = Px(12);
         var cardHeaderTop = padding;
-        var actionSpace = padding + Px(22) + Px(10);
-        var titleWidth = Math.Max(Px(260), cardWidth - actionSpace - padding);
+        var titleLeft = padding + Px(22) + Px(10);
+        var titleWidth = Math.Max(Px(260), cardWidth - titleLeft - padding);
         runTitleLabel.MaximumSize = new Size(titleWidth, 0);
         // The title row is at least Px(22) tall so it is never shorter than the step badge.
         var titleHeight = Math.Max(Px(22), runTitleLabel.GetPreferredSize(runTitleLabel.MaximumSize).Height);
@@ -462,14 +462,14 @@ public sealed partial class MainForm : Form
         // from the card's client height. The log panel fills the gap between them.
         var hashControls = GetRunHashControls();
         var hashLayout = MeasureWrappedControls(contentWidth, Px(10), Px(6), hashControls);
-        var cardHeaderTop = statusLabel.Bottom + Px(6);
+        var hashTop = statusLabel.Bottom + Px(6);
         for (var i = 0; i < hashControls.Count; i++)
         {
-            hashControls[i].Bounds = Offset(hashLayout.Bounds[i], contentLeft, cardHeaderTop);
+            hashControls[i].Bounds = Offset(hashLayout.Bounds[i], contentLeft, hashTop);
             hashControls[i].Visible = true;
         }
 
-        var summaryTop = cardHeaderTop + hashLayout.TotalHeight + Px(6);
+        var summaryTop = hashTop + hashLayout.TotalHeight + Px(6);
         var summaryHeight = MeasureRunSummaryHeight(runCard.ClientSize.Width, padding);
         runSummaryPanel.Bounds = new Rectangle(contentLeft, summaryTop, contentWidth, summaryHeight);
         runSummaryPanel.Visible = true;
