@@ -221,9 +221,9 @@ public sealed partial class MainForm : Form
     {
         long sourceOffsetBytes = 0;
         long targetOffsetBytes = 0;
-        // Stays default until an existing file or a physical target forces a choice; for a new
+        // Stays CreateNew until an existing file or a physical target forces a choice; for a new
         // image file the factory receives the enum's default value.
-        var existingTargetMode = default(ExistingTargetMode);
+        var existingTargetMode = ExistingTargetMode.CreateNew;
         var operatorNotes = new List<string>();
         IReadOnlyList<JobContextChangeRequest>? stagedChanges = null;
         var hashAlgorithms = GetSelectedHashAlgorithms();

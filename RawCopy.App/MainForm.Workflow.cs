@@ -591,9 +591,9 @@ public sealed partial class MainForm : Form
             }
 
             await executionController.ApplyJobContextChangeAsync(request);
-            // A request carrying the default enum value as its state is shown as Writing after a
+            // A request carrying Unknown as its state is shown as Writing after a
             // live update, so the UI never shows an unset state during a running copy.
-            var stateAfterUpdate = request.StateAtCommit == default(Imgcv2ContainerState)
+            var stateAfterUpdate = request.StateAtCommit == Imgcv2ContainerState.Unknown
                 ? Imgcv2ContainerState.Writing
                 : request.StateAtCommit;
             SetCurrentJobContextState(targetPath, request.Tag, request.Notes, stateAfterUpdate, supported: true, tagEditable: true, notesAppendOnly: false);
