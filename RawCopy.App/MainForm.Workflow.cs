@@ -340,7 +340,7 @@ public sealed partial class MainForm : Form
         UpdateStartButtonAppearance(isBusy);
         exitButton.Enabled = !isBusy;
         pauseButton.Enabled = isBusy;
-        // Stop is not offered for an imgcv2 read; only Pause and Cancel apply to that kind of run.
+        // Stop is not offered for a read-only run; only Pause and Cancel apply to that kind of run.
         stopButton.Enabled = isBusy && currentExecutionPlan?.Kind != TransferKind.ReadOnly;
         cancelButton.Enabled = isBusy;
         cancelButton.Visible = isBusy;
