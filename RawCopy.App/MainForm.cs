@@ -369,7 +369,7 @@ namespace RawCopy.App
                     // When the Run step is active and everything fits, the run card grows to fill
                     // the remaining viewport height. Example: a 900 px viewport with 600 px of
                     // fixed items and a 10 px outer margin gives a run card of at least 290 px.
-                    int candidateExpandedRunHeight = showRun && !candidateNeedsScrollbar ? Math.Max(candidateRunHeight, Math.Max(candidateRunHeight, viewportHeight - candidateFixedItemsHeight - outer)) : candidateRunHeight;
+                    int candidateExpandedRunHeight = showRun && !candidateNeedsScrollbar ? Math.Max(candidateRunHeight, viewportHeight - candidateFixedItemsHeight - outer) : candidateRunHeight;
                     int candidateContentHeight = candidateFixedItemsHeight + candidateExpandedRunHeight + outer;
                     return new RootLayoutMetrics(candidateWidth, candidateHeaderHeight, candidateSourceHeight, candidateTargetHeight, candidateExpandedRunHeight, candidateContentHeight, candidateNeedsScrollbar);
                 }
@@ -386,7 +386,7 @@ namespace RawCopy.App
             int fixedItemsHeight = outer + headerHeight + safetyGap + sourceHeight + safetyGap + targetHeight + safetyGap;
             int runHeight = MeasureRunCardHeight(cardWidth, showRun);
             bool needsScrollbar = fixedItemsHeight + runHeight + outer > viewportHeight;
-            int expandedRunHeight = showRun && !needsScrollbar ? Math.Max(runHeight, Math.Max(runHeight, viewportHeight - fixedItemsHeight - outer)) : runHeight;
+            int expandedRunHeight = showRun && !needsScrollbar ? Math.Max(runHeight, viewportHeight - fixedItemsHeight - outer) : runHeight;
             int contentHeight = fixedItemsHeight + expandedRunHeight + outer;
             return new RootLayoutMetrics(cardWidth, headerHeight, sourceHeight, targetHeight, expandedRunHeight, contentHeight, needsScrollbar);
         }
