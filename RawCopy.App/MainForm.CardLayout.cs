@@ -82,10 +82,9 @@ public sealed partial class MainForm : Form
     private int MeasureRunSummaryHeight(int cardWidth, int pad)
     {
         var textWidth = Math.Max(Px(220), cardWidth - pad * 2 - Px(20));
-        var flags = TextFormatFlags.WordBreak;
         // With int.MaxValue as the height limit, only the width bounds the measured text, so every
         // wrapped line is counted.
-        var size = TextRenderer.MeasureText(selectionSummaryLabel.Text, selectionSummaryLabel.Font, new Size(textWidth, int.MaxValue), flags);
+        var size = TextRenderer.MeasureText(selectionSummaryLabel.Text, selectionSummaryLabel.Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
         return Math.Max(Px(44), size.Height + Px(16));
     }
 

@@ -564,8 +564,7 @@ public sealed partial class MainForm : Form
                     // each damaged file and not again when the same path is resolved later.
                     if (!IsAllowedDamagedSourcePath(normalizedImagePath))
                     {
-                        var salvageConfirmed = PromptToSalvageDamagedImgcv2Source(normalizedImagePath, damagedInfo);
-                        if (!salvageConfirmed)
+                        if (!PromptToSalvageDamagedImgcv2Source(normalizedImagePath, damagedInfo))
                         {
                             // Rethrowing keeps the original InvalidDataException for the caller
                             // when salvage is declined.
@@ -627,8 +626,7 @@ public sealed partial class MainForm : Form
             {
                 allowedDamagedSourcePath = null;
                 allowedDamagedSourceWarning = null;
-                var fileInfo = new FileInfo(normalizedImagePath);
-                imageSize = fileInfo.Length;
+                imageSize = new FileInfo(normalizedImagePath).Length;
             }
         }
         else

@@ -611,12 +611,11 @@ public sealed partial class MainForm : Form
                 // The header is read back after the edit so the displayed state and edit rights
                 // come from the file itself, not from the request.
                 var inspection = await Imgcv2MetadataReader.ReadAsync(targetPath);
-                var stateAfterUpdate = inspection.Header.CurrentState;
                 SetCurrentJobContextState(
                     targetPath,
                     entry.CurrentTag,
                     entry.CurrentNotes,
-                    stateAfterUpdate,
+                    inspection.Header.CurrentState,
                     inspection.Capabilities.CanEditJobContext || inspection.Capabilities.CanAnnotateCompletedImage,
                     inspection.Capabilities.CanEditJobContext || inspection.Capabilities.CanAnnotateCompletedImage,
                     inspection.Capabilities.CanAnnotateCompletedImage);
