@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Net.Http.Json;
-using System.Text.Json;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Core.LegacyImgc;

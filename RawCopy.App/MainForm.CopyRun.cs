@@ -1,9 +1,6 @@
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
-using RawCopy.Win32.Imaging;
-using System.Drawing.Drawing2D;
-using System.Runtime.ExceptionServices;
 
 namespace RawCopy.App;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
-using RawCopy.Win32;
 
 namespace RawCopy.App;
 

@@ -1,6 +1,5 @@
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
-using RawCopy.Win32.Devices;
 using RawCopy.Win32.Imaging;
 
 namespace RawCopy.App
