@@ -390,11 +390,11 @@ namespace RawCopy.App
             return new RootLayoutMetrics(cardWidth, headerHeight, sourceHeight, targetHeight, expandedRunHeight, contentHeight, needsScrollbar);
         }
 
-        private int MeasureAvailableCardWidth(int contentWidth, int outer)
+        private int MeasureAvailableCardWidth(int viewportWidth, int outer)
         {
             // Cards never get narrower than 400 logical pixels. Below that, content is clipped,
             // and horizontal overflow is handled by EnsureNoHorizontalOverflow.
-            return Math.Max(Px(400), contentWidth - outer * 2);
+            return Math.Max(Px(400), viewportWidth - outer * 2);
         }
 
         private int MeasureHeaderHeight(int cardWidth)
