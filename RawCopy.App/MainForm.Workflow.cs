@@ -1,7 +1,6 @@
 using System.Globalization;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
-using RawCopy.Win32;
 
 namespace RawCopy.App;
 
@@ -340,7 +339,7 @@ public sealed partial class MainForm : Form
         UpdateStartButtonAppearance(isBusy);
         exitButton.Enabled = !isBusy;
         pauseButton.Enabled = isBusy;
-        // Stop is not offered for an imgcv2 read; only Pause and Cancel apply to that kind of run.
+        // Stop is not offered for a read-only run; only Pause and Cancel apply to that kind of run.
         stopButton.Enabled = isBusy && currentExecutionPlan?.Kind != TransferKind.ReadOnly;
         cancelButton.Enabled = isBusy;
         cancelButton.Visible = isBusy;
@@ -591,9 +590,9 @@ public sealed partial class MainForm : Form
             }
 
             await executionController.ApplyJobContextChangeAsync(request);
-            // A request carrying the default enum value as its state is shown as Writing after a
+            // A request carrying Unknown as its state is shown as Writing after a
             // live update, so the UI never shows an unset state during a running copy.
-            var stateAfterUpdate = request.StateAtCommit == default(Imgcv2ContainerState)
+            var stateAfterUpdate = request.StateAtCommit == Imgcv2ContainerState.Unknown
                 ? Imgcv2ContainerState.Writing
                 : request.StateAtCommit;
             SetCurrentJobContextState(targetPath, request.Tag, request.Notes, stateAfterUpdate, supported: true, tagEditable: true, notesAppendOnly: false);
@@ -611,12 +610,11 @@ public sealed partial class MainForm : Form
                 // The header is read back after the edit so the displayed state and edit rights
                 // come from the file itself, not from the request.
                 var inspection = await Imgcv2MetadataReader.ReadAsync(targetPath);
-                var stateAfterUpdate = inspection.Header.CurrentState;
                 SetCurrentJobContextState(
                     targetPath,
                     entry.CurrentTag,
                     entry.CurrentNotes,
-                    stateAfterUpdate,
+                    inspection.Header.CurrentState,
                     inspection.Capabilities.CanEditJobContext || inspection.Capabilities.CanAnnotateCompletedImage,
                     inspection.Capabilities.CanEditJobContext || inspection.Capabilities.CanAnnotateCompletedImage,
                     inspection.Capabilities.CanAnnotateCompletedImage);

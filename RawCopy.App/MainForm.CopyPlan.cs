@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Net.Http.Json;
-using System.Text.Json;
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Core.LegacyImgc;
@@ -51,7 +49,7 @@ public sealed partial class MainForm : Form
         browseSourceButton.Click += (_, _) => BrowseForSourceImage();
         browseTargetButton.Click += (_, _) => BrowseForTargetImage();
         viewSourceMetadataButton.Click += async (_, _) => await ViewSourceMetadataAsync();
-        startButton.Click += async (_, _) => await StartSimpleWorklfowAsync();
+        startButton.Click += async (_, _) => await StartSimpleWorkflowAsync();
         exitButton.Click += (_, _) => Close();
         openOutputFolderButton.Click += (_, _) => OpenOutputFolder();
         saveReportButton.Click += (_, _) => SaveCompletionReport();
@@ -221,9 +219,9 @@ public sealed partial class MainForm : Form
     {
         long sourceOffsetBytes = 0;
         long targetOffsetBytes = 0;
-        // Stays default until an existing file or a physical target forces a choice; for a new
+        // Stays CreateNew until an existing file or a physical target forces a choice; for a new
         // image file the factory receives the enum's default value.
-        var existingTargetMode = default(ExistingTargetMode);
+        var existingTargetMode = ExistingTargetMode.CreateNew;
         var operatorNotes = new List<string>();
         IReadOnlyList<JobContextChangeRequest>? stagedChanges = null;
         var hashAlgorithms = GetSelectedHashAlgorithms();
@@ -564,8 +562,7 @@ public sealed partial class MainForm : Form
                     // each damaged file and not again when the same path is resolved later.
                     if (!IsAllowedDamagedSourcePath(normalizedImagePath))
                     {
-                        var salvageConfirmed = PromptToSalvageDamagedImgcv2Source(normalizedImagePath, damagedInfo);
-                        if (!salvageConfirmed)
+                        if (!PromptToSalvageDamagedImgcv2Source(normalizedImagePath, damagedInfo))
                         {
                             // Rethrowing keeps the original InvalidDataException for the caller
                             // when salvage is declined.
@@ -627,8 +624,7 @@ public sealed partial class MainForm : Form
             {
                 allowedDamagedSourcePath = null;
                 allowedDamagedSourceWarning = null;
-                var fileInfo = new FileInfo(normalizedImagePath);
-                imageSize = fileInfo.Length;
+                imageSize = new FileInfo(normalizedImagePath).Length;
             }
         }
         else

@@ -1,9 +1,6 @@
 using RawCopy.Core;
 using RawCopy.Core.Imgcv2;
 using RawCopy.Win32.Devices;
-using RawCopy.Win32.Imaging;
-using System.Drawing.Drawing2D;
-using System.Runtime.ExceptionServices;
 
 namespace RawCopy.App;
 
@@ -35,7 +32,7 @@ public sealed partial class MainForm : Form
     /// A failed source lock is offered once per run: after the user accepts, later attempts read
     /// the source unlocked and the same exception no longer matches the retry filter.
     /// </summary>
-    private async Task StartSimpleWorklfowAsync()
+    private async Task StartSimpleWorkflowAsync()
     {
         var sourceLockAlreadyFailed = false;
         try
